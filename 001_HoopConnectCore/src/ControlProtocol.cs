@@ -34,6 +34,23 @@ public sealed record ControlResponse
 public sealed class ControlException : Exception
 {
     public ControlErrorKind Kind { get; }
+
+    public ControlException(ControlErrorKind kind) : base(kind switch
+    {
+        ControlErrorKind.NoProfile => "还没有可用的连接配置。请先导入配置。",
+        ControlErrorKind.SelectionChanged => "所选配置已变化。请重新选择后再连接。",
+        ControlErrorKind.UnsupportedImport => "只支持 hy2:// 或 hysteria2:// 链接和 JSON 配置。",
+        ControlErrorKind.ServiceUnavailable => "Hoop Connect 服务不可用。请重新检查状态。",
+        ControlErrorKind.InstallFailed => "Hoop Connect 服务安装失败。原网络设置没有改动。",
+        ControlErrorKind.ResourcesMissing => "Hoop Connect 缺少运行所需的文件。请重新安装 Hoop。",
+        ControlErrorKind.RuntimeFailed => "Hoop Connect 运行失败。请重新检查状态。",
+        ControlErrorKind.AutoStartUnavailable => "这台电脑不支持开机自动连接。",
+        ControlErrorKind.AutoStartFailed => "开机自动连接设置失败。",
+        _ => "请求无效。请重新打开 Hoop 后再试。"
+    })
+    {
+        Kind = kind;
+    }
 }
 
 public static class ControlProtocol

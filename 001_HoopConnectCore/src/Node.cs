@@ -8,8 +8,6 @@ using System.Text.RegularExpressions;
 
 namespace HoopConnect.Core;
 
-public enum NodeErrorKind { Invalid, Unsupported }
-
 public sealed class NodeException : Exception
 {
     public NodeErrorKind Kind { get; }
@@ -364,11 +362,20 @@ internal sealed class SmallUri
     }
 }
 
-public enum ProfileErrorKind { NotFound, Immutable }
-
 public sealed class ProfileException : Exception
 {
     public ProfileErrorKind Kind { get; }
+
+    public ProfileException(ProfileErrorKind kind) : base(kind switch
+    {
+        ProfileErrorKind.InvalidName => "配置名称不能为空、不能含控制字符，且最多 60 个字。",
+        ProfileErrorKind.DuplicateName => "已有同名配置。请换一个名称。",
+        ProfileErrorKind.Missing => "找不到这个配置。请刷新列表后重试。",
+        _ => "已保存的配置已损坏，无法读取。"
+    })
+    {
+        Kind = kind;
+    }
 }
 
 public sealed record ConnectionProfile(Guid Id, string Name, Node Node);

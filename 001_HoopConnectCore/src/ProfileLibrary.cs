@@ -182,6 +182,25 @@ public sealed partial class ProfileLibrary
         if (SelectedId == id) SelectedId = _profiles.Count == 0 ? null : _profiles[0].Id;
     }
 
+    /// <summary>
+    /// A decoded library keeps its names clean and unique, its ids distinct, its nodes valid and
+    /// its selection on one of its profiles.
+    /// </summary>
+    private void Validate()
+    {
+        var seen = new HashSet<Guid>();
+        for (var index = 0; index < _profiles.Count; index++)
+        {
+            var profile = _profiles[index];
+            if (!seen.Add(profile.Id)) throw new ProfileException(ProfileErrorKind.InvalidLibrary);
+            if (CleanName(profile.Name) != profile.Name) throw new ProfileException(ProfileErrorKind.InvalidName);
+            if (_profiles.Take(index).Any(other => SameName(other.Name, profile.Name)))
+                throw new ProfileException(ProfileErrorKind.DuplicateName);
+            profile.Node.Validate();
+        }
+        if (SelectedId is { } selected && !seen.Contains(selected)) throw new ProfileException(ProfileErrorKind.Missing);
+    }
+
     private int IndexOf(Guid id)
     {
         var index = _profiles.FindIndex(profile => profile.Id == id);

@@ -27,7 +27,7 @@ public sealed record Workflow
         }
         // Profile presence and access are checked before recovery or problems, and their text
         // appends the first problem through Notice.
-        if (connection == SavedConnection.Absent)
+        if (connection == SavedConnection.Empty)
         {
             Title = "连接你的 Hoop";
             Detail =
