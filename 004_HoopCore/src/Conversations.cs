@@ -116,6 +116,13 @@ public sealed record HoopConversationLayout(
     public HoopConversationLayout Toggle(string id) => this with { Collapsed = Collapsed.Contains(id) ? Collapsed.Where(item => item != id).ToArray() : [.. Collapsed, id] };
 }
 
+/// <summary>会话列表的非手动排序名称。</summary>
+public static class HoopConversationSort
+{
+    public const string Recent = "recent";
+    public const string Added = "added";
+}
+
 [System.Text.Json.Serialization.JsonSourceGenerationOptions(PropertyNamingPolicy = System.Text.Json.Serialization.JsonKnownNamingPolicy.CamelCase)]
 [System.Text.Json.Serialization.JsonSerializable(typeof(HoopConversationLayout))]
 internal partial class ConversationLayoutJson : System.Text.Json.Serialization.JsonSerializerContext;

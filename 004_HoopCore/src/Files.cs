@@ -76,3 +76,9 @@ public static class HoopFilePreview {
         """;
     }
 }
+
+/// <summary>The reply to a JSON upload: whether it was stored and the path it was stored at.</summary>
+public sealed record HoopUploadResult(bool Ok, string? Path) {
+    public static HoopUploadResult FromJson(JsonElement value) =>
+        new(HoopJson.Flag(value, "ok"), HoopJson.Text(value, "path"));
+}

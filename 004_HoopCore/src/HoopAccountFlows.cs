@@ -38,6 +38,12 @@ public sealed class HoopTradeSetupException(string message, string step, IReadOn
     public bool Uncertain { get; } = uncertain;
 }
 
+/// <summary>An input the person has to correct.</summary>
+public sealed class HoopInputException(string message) : Exception(message) { }
+
+/// <summary>A change refused because the stored state moved on first.</summary>
+public sealed class HoopConflictException(string message) : Exception(message) { }
+
 public sealed class HoopTradeSetup(HoopApi api)
 {
     private HoopApi hub = api;
@@ -228,3 +234,7 @@ public sealed record HoopUpdateReceipt(string Version, string File, long Bytes, 
 
     public string ToJson() => JsonSerializer.Serialize(this, UpdateReceiptJson.Default.HoopUpdateReceipt);
 }
+
+[System.Text.Json.Serialization.JsonSourceGenerationOptions(PropertyNamingPolicy = System.Text.Json.Serialization.JsonKnownNamingPolicy.CamelCase)]
+[System.Text.Json.Serialization.JsonSerializable(typeof(HoopUpdateReceipt))]
+internal partial class UpdateReceiptJson : System.Text.Json.Serialization.JsonSerializerContext;

@@ -468,7 +468,7 @@ public sealed class HoopApi : IHoopFiles, IDisposable
         // cookies.
         var outcome = HoopLogin.Outcome(
             (int)response.StatusCode, location, setCookies, request.RequestUri!, DateTimeOffset.UtcNow);
-        if (outcome.Result == HoopLoginResult.Ok) return outcome;
+        if (outcome.Result == HoopLoginResult.Success) return outcome;
 
         // A relative Location is resolved against the request URI before it is compared with the
         // origin.

@@ -164,3 +164,10 @@ public sealed class HoopLogin : IDisposable
     /// <summary>Disposes the dedicated direct login handler.</summary>
     public void Dispose() => client.Dispose();
 }
+
+/// <summary>How a sign-in ended, with the family cookies it set (session cookies first).</summary>
+public sealed record HoopLoginOutcome(HoopLoginResult Result, IReadOnlyList<HoopCookie> Cookies)
+{
+    public static HoopLoginOutcome Busy { get; } = new(HoopLoginResult.Busy, []);
+    public static HoopLoginOutcome Rejected { get; } = new(HoopLoginResult.Rejected, []);
+}

@@ -111,6 +111,13 @@ public static class HoopProjectWorkspace
 public static class HoopPromptImages
 {
     private const string LocalSection = "\n\n[主人附带的本机图片]\n请使用图片查看工具逐张读取以下确切文件；不能依据文件名或路径猜测图片内容。如果无法查看，请明确说明。\n";
+    /// <summary>The owner's own words: the local image section LocalPromptAsync appends is cut off.</summary>
+    public static string OwnerText(string prompt)
+    {
+        var index = prompt.LastIndexOf(LocalSection, StringComparison.Ordinal);
+        return index < 0 ? prompt : prompt[..index];
+    }
+
     public static string[] References(IEnumerable<string>? paths)
     {
         // Duplicates are removed by ordinal comparison before the limit of 8 is checked.

@@ -42,3 +42,7 @@ public static class HoopShellProtocol
            && value.Length <= 80
            && value.All(ch => char.IsLetterOrDigit(ch) || ch is '.' or ':' or '_' or '-');
 }
+
+[System.Text.Json.Serialization.JsonSourceGenerationOptions(PropertyNamingPolicy = System.Text.Json.Serialization.JsonKnownNamingPolicy.CamelCase)]
+[System.Text.Json.Serialization.JsonSerializable(typeof(HoopShellRequest))]
+internal partial class HoopShellJsonContext : System.Text.Json.Serialization.JsonSerializerContext;

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using HoopCore.Externals;
 
 namespace HoopCore;
 
@@ -49,6 +48,9 @@ public sealed class HoopTradeApi(HoopApi origin)
         }
         return document;
     }
+
+    /// <summary>读取交易配置。</summary>
+    public Task<JsonObject> ConfigAsync(CancellationToken cancellation = default) => ReadAsync("/config", cancellation);
 
     /// <summary>按后端元数据校验参数输入。</summary>
     public static JsonNode Parameter(JsonObject spec, string input, bool toggle = false)

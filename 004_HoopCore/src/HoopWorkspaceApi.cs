@@ -9,12 +9,16 @@ public sealed class HoopWorkspaceApi
     private readonly string prefix;
     public HoopWorkspaceApi(HoopApi api, string prefix = "/api/mind") { client = api; this.prefix = prefix; }
 
+    /// <summary>The service version named by the latest reply through this API; null until one names it.</summary>
+    public string? Version { get; private set; }
+
     public async Task<JsonObject> ReadAsync(string path, CancellationToken cancellation = default)
     {
         JsonElement b = await client.JsonAsync(prefix + path, "GET", null, cancellation).ConfigureAwait(false);
         // A reply counts as failed when "ok" is present and false or when any "error" text is
         // present. A missing "ok" alone passes. Failures surface as status 409.
         if (HoopJson.OptionalFlag(b, "ok") == false || HoopJson.Text(b, "error") != null) { throw HoopConnectionException.Rejected(409, HoopJson.Text(b, "error")); }
+        Version = HoopJson.Text(b, "version") ?? Version;
         // Reparses the raw text into a mutable JsonObject so callers can edit the result after the
         // underlying element is gone.
         return JsonNode.Parse(b.GetRawText())!.AsObject();
@@ -25,6 +29,7 @@ public sealed class HoopWorkspaceApi
     {
         JsonElement b = await client.JsonAsync(prefix + path, method, body, cancellation).ConfigureAwait(false);
         if (HoopJson.OptionalFlag(b, "ok") == false || HoopJson.Text(b, "error") != null) { throw HoopConnectionException.Rejected(409, HoopJson.Text(b, "error")); }
+        Version = HoopJson.Text(b, "version") ?? Version;
         return JsonNode.Parse(b.GetRawText())!.AsObject();
     }
 
@@ -88,6 +93,9 @@ public sealed class HoopWorkspaceApi
     public static string Text(JsonNode? value, string key, string fallback = "") =>
         value?[key] is JsonValue text && text.TryGetValue<string>(out string? result)
             ? result : fallback;
+
+    public static ulong? UInt(JsonNode? value, string key) =>
+        value?[key] is JsonValue number && number.TryGetValue(out ulong result) ? result : null;
 
     public static bool Flag(JsonNode? value, string key) =>
         value?[key] is JsonValue flag && flag.TryGetValue(out bool result) && result;

@@ -29,14 +29,6 @@ public sealed record HoopInstallPaths(string InstallRoot, string Executable, str
     static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 }
 
-/// <summary>Thin filesystem seam for install checks.</summary>
-public interface IHoopInstallProbe
-{
-    bool FileExists(string path);
-    long FileSize(string path);
-    bool EnsureDirectory(string path);
-}
-
 /// <summary>Ordinary filesystem probe; errors keep Hoop's historical false/zero results.</summary>
 public sealed class HoopInstallProbe : IHoopInstallProbe
 {

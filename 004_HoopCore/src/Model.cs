@@ -40,7 +40,7 @@ public sealed record HoopComposerSettings(
   /// true for a conversation nothing has been typed into yet, which then shows
   /// whatever the server's configuration resolves.
   public static bool FollowsSharedDefaults(bool fresh, HoopDraft draft) =>
-    fresh && draft.Delivery is HoopDelivery.FollowUp && draft.Text.Trim().Length == 0 &&
+    fresh && draft.Delivery is HoopDelivery.Editing && draft.Text.Trim().Length == 0 &&
       draft.Images?.Count is not > 0;
 
   public JsonObject ToJson() {
@@ -93,9 +93,6 @@ public sealed record HoopComposerSettings(
   public static HoopComposerSettings Default { get; } = new();
 }
 
-/// Why contact with a Hoop failed — the transport is the only axis the UI acts on.
-public enum HoopConnectionErrorKind { Address, Offline, Rejected, Authentication, Incompatible, Busy, Trust }
-
 /// A failed Hoop contact, kept distinct from an ordinary exception so that address
 /// errors and connection loss can be shown as such while the draft is preserved.
 public sealed partial class HoopConnectionException : Exception {
@@ -103,6 +100,11 @@ public sealed partial class HoopConnectionException : Exception {
   public int Status { get; }
   public string Description => Message;
   public string? Code { get; }
+  /// The text is the code's own wording when it has one, else the kind's.
+  public HoopConnectionException(HoopConnectionErrorKind kind, int status, string? code)
+    : base(DescribeCode(code) ?? Describe(kind, status)) { Kind = kind; Status = status; Code = code; }
+  /// A failure worded by the caller, reported as a refusal.
+  public HoopConnectionException(string message) : base(message) { Kind = HoopConnectionErrorKind.Rejected; }
   /// <summary>
   /// Address, Busy, Trust and Offline always carry status 0. Only Rejected takes a code, which
   /// DescribeCode can turn into text.

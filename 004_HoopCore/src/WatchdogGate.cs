@@ -19,11 +19,11 @@ public enum HoopRailSection
 }
 
 /// <summary>
-/// None is the default value, so an unset phase reads as None rather than Connecting.
+/// Idle is the default value, so an unset phase reads as Idle rather than Connecting.
 /// </summary>
 public enum TerminalRunPhase
 {
-    None, Connecting, Starting, Thinking, Running, WaitingApproval, WaitingAnswer,
+    Idle, Connecting, Starting, Thinking, Running, WaitingApproval, WaitingAnswer,
     Stopping, Stopped, Done, Failed, Disconnected, Offline
 }
 
@@ -76,4 +76,4 @@ public enum HoopCloseAction
 /// SecondFactorRequired is not a failure; sign-in needs another step before it completes.
 /// </summary>
 public enum HoopLoginResult
-{ SignedIn, Rejected, Busy, SecondFactorRequired }
+{ Success, Rejected, Busy, SecondFactorRequired }

@@ -18,14 +18,6 @@ public enum HoopFontKind { Body, Mono }
 public enum HoopFontWeight { Regular, Semibold, Bold }
 
 /// <summary>
-/// Borders are named by their purpose rather than by any drawing details, leaving the visuals to
-/// the renderer.
-/// </summary>
-public enum HoopBorderToken { None, RuleTop, QuoteLeading, TableHeaderBottom }
-
-public enum HoopBackgroundToken { None, InlineCode, CodeBlock, Header }
-
-/// <summary>
 /// Only two roles exist; HoopTranscriptMessage.RoleKey depends on this.
 /// </summary>
-public enum HoopTranscriptRole { Owner, Hoop }
+public enum HoopTranscriptRole { Owner, Assistant }

@@ -38,7 +38,7 @@ public static class HoopMarkdown
             FontSize = 12, LineSpacing = 0, SpacingBefore = 6, SpacingAfter = 4
         };
         var run = new HoopRun(line) { ColorToken = HoopColorToken.Tertiary };
-        return HoopBlock.Paragraph(paragraph, run);
+        return HoopBlock.Paragraph(paragraph, [run]);
     }
 
     public static HoopDocument Body(string source, HoopMarkdownStyle? style = null) =>
@@ -64,7 +64,7 @@ public static class HoopMarkdown
             blocks.AddRange(Body(message.Text, style).Blocks);
             // A timing line is added only to assistant messages that have a duration.
             if (!owner && message.Ms is { } ms)
-                blocks.Add(Meta(TerminalRun.MetaLine(ms, message.Tokens)));
+                blocks.Add(Meta(TerminalRun.MetaLine(ms, message.Tokens, false)));
             first = false;
         }
         // The in-progress reply goes after all stored messages, with an assistant header and no
@@ -292,7 +292,7 @@ public static class HoopMarkdown
                 if (!ordered && TaskMarker(content) is { } task)
                 {
                     marker = task.Checked ? "☑" : "☐";
-                    kind = task.Checked ? HoopListMarkerKind.TaskChecked : HoopListMarkerKind.TaskUnchecked;
+                    kind = task.Checked ? HoopListMarkerKind.TaskDone : HoopListMarkerKind.TaskOpen;
                     content = task.Text;
                 }
                 const double markerWidth = 22;
@@ -372,13 +372,13 @@ public static class HoopMarkdown
                     LineSpacing = 3,
                     SpacingBefore = isHeader ? 6 : 0,
                     SpacingAfter = isHeader ? 2 : (r == dataRows.Count ? 8 : 0),
-                    Border = isHeader ? HoopBorderToken.ToolStroke : HoopBorderToken.None
+                    Border = isHeader ? HoopBorderToken.TableHeaderBottom : HoopBorderToken.None
                 };
                 var run = new HoopRun(body)
                 {
                     FontKind = HoopFontKind.Mono,
                     Bold = isHeader,
-                    ColorToken = isHeader ? HoopColorToken.Primary : HoopColorToken.Secondary
+                    ColorToken = isHeader ? HoopColorToken.Label : HoopColorToken.Secondary
                 };
                 rows.Add(new(isHeader, plainColumns, body, paragraph, [run]));
             }
