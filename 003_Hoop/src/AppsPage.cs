@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Effects;
-using Hoop.Core;
 using HoopCore;
 
 namespace Hoop;

@@ -36,8 +36,8 @@ internal sealed class CloseChoiceDialog : Window
         // Each button records its action, then sets DialogResult, which closes the dialog.
         foreach (var (label, value) in new[]
         {
-            ("最小化到托盘", HoopCloseAction.MinimizeToTray),
-            ("彻底退出", HoopCloseAction.Quit),
+            ("最小化到托盘", HoopCloseAction.Minimize),
+            ("彻底退出", HoopCloseAction.Exit),
             ("取消", HoopCloseAction.Cancel)
         }) buttons.Children.Add(new ActionButton(label,
             () => { action = value; DialogResult = true; })

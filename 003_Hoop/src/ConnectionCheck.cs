@@ -19,7 +19,7 @@ public static class ConnectionCheck
         HoopAddress? hoop = address is not null && HoopAddress.TryParse(address, out var parsed) ? parsed : null;
         if (hoop is null) { await Console.Out.WriteLineAsync("connection=not-configured"); return 2; }
 
-        var cookies = new OwnerCookieSource(keepBrowserOpen: false);
+        var cookies = new OwnerCookieSource(preview: false);
         cookies.Use(hoop);
         // Cookies are refreshed before the client is built, so the client starts from the
         // refreshed source.

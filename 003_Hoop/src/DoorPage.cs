@@ -179,9 +179,9 @@ public sealed class DoorPage
         line.Children.Add(current);
         line.Children.Add(new LinkButton("更换 Hoop", Change) { Margin = new Thickness(10, 0, 0, 0) });
         // The reconnect link is offered for the same recovery cases that SignInStatus reports,
-        // never for Unauthorized, which only needs a new sign-in.
+        // never for Authentication, which only needs a new sign-in.
         if (model.State == HoopConnectionState.Recovery
-            && model.RecoveryKind != HoopConnectionErrorKind.Unauthorized)
+            && model.RecoveryKind != HoopConnectionErrorKind.Authentication)
             line.Children.Add(new LinkButton("重新连接", () => _ = model.RefreshAsync()) { Margin = new Thickness(10, 0, 0, 0) });
         Row(stack, line, 12);
         Row(
@@ -198,7 +198,7 @@ public sealed class DoorPage
         if (Binding) return model.StateMessage;
         if (model.Notice.Length > 0) return model.Notice;
         return model.State == HoopConnectionState.Recovery
-            && model.RecoveryKind != HoopConnectionErrorKind.Unauthorized
+            && model.RecoveryKind != HoopConnectionErrorKind.Authentication
                 ? HoopConnectionException.Describe(model.RecoveryKind) : string.Empty;
     }
 
@@ -208,7 +208,7 @@ public sealed class DoorPage
         if (model.SigningIn) return "正在联系你的 Hoop…";
         return model.State == HoopConnectionState.Connecting ? model.StateMessage
             : model.State == HoopConnectionState.Recovery
-                && model.RecoveryKind != HoopConnectionErrorKind.Unauthorized
+                && model.RecoveryKind != HoopConnectionErrorKind.Authentication
                     ? HoopConnectionException.Describe(model.RecoveryKind) : string.Empty;
     }
 
@@ -225,7 +225,7 @@ public sealed class DoorPage
         entered = address.Text;
         if (!HoopAddress.TryParse(entered, out _))
         {
-            Say(status, HoopConnectionException.Describe(HoopConnectionErrorKind.Invalid));
+            Say(status, HoopConnectionException.Describe(HoopConnectionErrorKind.Address));
             // Keyboard focus is skipped in preview, matching Focus below.
             if (!shell.Preview) address.Focus();
             return;
@@ -242,10 +242,10 @@ public sealed class DoorPage
         HoopRemoteModel model = shell.Model;
         await model.ConnectAsync(input);
         Binding = false;
-        // An Unauthorized recovery still means the server answered, so it counts as reachable;
+        // An Authentication recovery still means the server answered, so it counts as reachable;
         // only other recovery kinds mean the address did not work.
         bool reachable = model.State != HoopConnectionState.Recovery
-            || model.RecoveryKind == HoopConnectionErrorKind.Unauthorized;
+            || model.RecoveryKind == HoopConnectionErrorKind.Authentication;
         // Editing stays on only when sign-in is needed and the server could not be reached, so the
         // next build shows the address card again instead of the sign-in card.
         Editing = model.NeedsAuthentication && !reachable;
@@ -430,7 +430,7 @@ public static class DraftsPage
         {
             StackPanel section = PageLayout.Section(
                 HoopRemoteModel.ConversationTitle(draft.Text),
-                draft.Delivery == HoopDelivery.Unknown
+                draft.Delivery == HoopDelivery.Uncertain
                     ? "发送结果待确认；原文保存在本机，只读查看，避免重复执行。"
                     : "草稿保存在本机，只读查看或复制。");
             TextBox text = new() { Text = draft.Text, IsReadOnly = true, AcceptsReturn = true,

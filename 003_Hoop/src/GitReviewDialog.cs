@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.IO;
 
 namespace Hoop;
 
@@ -22,6 +23,8 @@ internal static partial class GitReviewDialog
         layout.RowDefinitions.Add(new());
         var header = new DockPanel { Margin = new(0, 0, 0, 12) };
         var label = PageLayout.Line("正在读取 Git 状态…", 14, 500, "Hoop.Label");
+        // Filled in below once the list it fills exists.
+        Func<Task> Load = () => Task.CompletedTask;
         var refresh = new ActionButton("刷新", () => _ = Load()) { HorizontalAlignment = HorizontalAlignment.Right };
         DockPanel.SetDock(refresh, Dock.Right); header.Children.Add(refresh); header.Children.Add(label);
         layout.Children.Add(header);
@@ -78,6 +81,31 @@ internal static partial class GitReviewDialog
             }
             catch (Exception error) when (error is IOException or InvalidOperationException or System.ComponentModel.Win32Exception)
             { if (stamp == generation) diff.Text = error.Message; }
+        };
+        // Reads the project's changes into the list. A reload also ends any diff still being
+        // read, since the list it belongs to is replaced.
+        Load = async () =>
+        {
+            generation++;
+            label.Text = "正在读取 Git 状态…";
+            try
+            {
+                // -z keeps paths unquoted and NUL-separated; a rename or copy is followed by its
+                // old path, which is skipped. Untracked folders are listed file by file.
+                var fields = (await Read(folder, ["status", "--porcelain=v1", "-z", "--untracked-files=all"]))
+                    .Split('\0', StringSplitOptions.RemoveEmptyEntries);
+                entries.Clear(); files.Items.Clear(); diff.Text = string.Empty;
+                for (int index = 0; index < fields.Length; index++)
+                {
+                    if (fields[index].Length < 4) continue;
+                    entries.Add((fields[index][..2], fields[index][3..]));
+                    files.Items.Add(fields[index]);
+                    if (fields[index][0] is 'R' or 'C' || fields[index][1] is 'R' or 'C') index++;
+                }
+                label.Text = entries.Count == 0 ? "没有本地更改。" : $"{entries.Count} 个文件有更改";
+            }
+            catch (Exception error) when (error is IOException or InvalidOperationException or System.ComponentModel.Win32Exception)
+            { label.Text = error.Message; }
         };
         refresh.Invoke = () => _ = Load();
         window.Loaded += async (_, _) => await Load();

@@ -1,4 +1,6 @@
 using Microsoft.Web.WebView2.Core;
+using System.IO;
+using System.Windows;
 
 namespace Hoop;
 
@@ -16,7 +18,7 @@ public static class HoopImageCodec
         CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(
             userDataFolder: Path.Combine(HoopPaths.State, "imagecodec"),
             options: new CoreWebView2EnvironmentOptions("--disable-features=DownloadBubble"));
-        CoreWebView2Controller controller = await environment.CreateCoreWebView2ControllerAsync(new System.Windows.Interop.WindowInteropHelper(shell.Window).Handle);
+        CoreWebView2Controller controller = await environment.CreateCoreWebView2ControllerAsync(new System.Windows.Interop.WindowInteropHelper(shell.Host).Handle);
         // The watchdog is linked to the caller's token, so either a 20 second timeout or the
         // caller can end the wait for the page's reply.
         CancellationTokenSource watchdog = CancellationTokenSource.CreateLinkedTokenSource(cancellation);

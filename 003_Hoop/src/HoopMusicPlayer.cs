@@ -2,6 +2,10 @@ using System.Runtime.InteropServices;
 using System.Windows.Automation;
 using System.Windows.Interop;
 using System.Windows.Threading;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace Hoop;
 
@@ -34,6 +38,22 @@ public sealed class HoopMusicPlayer : IDisposable
     public double Position => opened ? player.Position.TotalSeconds : 0;
     public FrameworkElement Element => root;
     public event Action? Changed;
+
+    /// <summary>
+    /// The element holds the media element and the compact controls, and shows only while a track
+    /// is loaded.
+    /// </summary>
+    public HoopMusicPlayer(IHoopShell shell)
+    {
+        this.shell = shell;
+        player.MediaOpened += Open;
+        player.MediaEnded += Ended;
+        player.MediaFailed += Failed;
+        clock.Tick += Tick;
+        root.Children.Add(player);
+        root.Children.Add(BuildControls(compact: true));
+    }
+
     public void CheckOwner()
     {
         // A change of signed-in account stops playback that belongs to the previous API.

@@ -145,6 +145,26 @@ public sealed partial class HoopRemoteModel
     private string? subscriptionCatalogOrigin;
     private readonly Dictionary<(string Conversation, string Runner), (string Model, string? Effort)> subscriptionChoices = [];
 
+    public HoopRemoteModel(bool preview) : this(preview, new HoopLocalState(), null, null) { }
+
+    /// <summary>
+    /// The model belongs to the dispatcher of the thread that builds it. Without a cookie source a
+    /// WebView2-backed one is made, and without an api factory ConnectAsync builds the HoopApi
+    /// itself.
+    /// </summary>
+    public HoopRemoteModel(bool preview, HoopLocalState local, OwnerCookieSource? cookies,
+        Func<HoopAddress, HoopApi>? apiFactory)
+    {
+        this.preview = preview;
+        this.apiFactory = apiFactory;
+        ownerDispatcher = Dispatcher.CurrentDispatcher;
+        Local = local;
+        Cookies = cookies ?? new OwnerCookieSource(preview);
+        LocalTerminal = new LocalTerminal();
+        Host = new LocalHost(LocalTerminal);
+        LocalFolder = HoopSettings.Text("terminal-folder") ?? string.Empty;
+    }
+
     public Task MaintainLocalHostAsync(bool authenticated)
     {
         return hostMaintenance.TickAsync(
@@ -169,13 +189,58 @@ public sealed partial class HoopRemoteModel
     }
 
     /// <summary>
+    /// Confirms this computer on the current Hoop when it is not confirmed there yet (the page to
+    /// confirm on goes to openOnHoop), turns web control on through the local host, and then asks
+    /// Hoop whether it lists this computer online; only that answer confirms web control.
+    /// </summary>
+    public async Task ConnectWebControlAsync(Action<Uri> openOnHoop)
+    {
+        if (ConnectingWebControl || Api is not { } api || !SignedIn) return;
+        ConnectingWebControl = true;
+        SetWebControlStatus("正在让这台电脑连接你的 Hoop…");
+        try
+        {
+            TerminalHostHello? hello = null;
+            try { hello = (await Host.EnsureAsync()).Hello; }
+            catch (TerminalHostException error) when (error.Code == "err.not_connected") { }
+            // 这台电脑还没在当前 Hoop 上确认：先在打开的 Hoop 页面上确认。
+            var confirm = hello is null || TerminalWebControl.NeedsConfirmation(hello.RemoteError) ||
+                !TerminalWebControl.SameHoop(hello.RemoteHoop ?? LocalHost.KnownHoop(), api.Address);
+            if (confirm)
+            {
+                if (!await LocalTerminal.ConnectAsync(api.Address, openOnHoop)) { SetWebControlStatus(LocalTerminal.Status); return; }
+                await Host.EnsureAsync();
+            }
+            if (!await TerminalWebControl.EnableAsync(confirm, Host.Hello?.RemoteEnabled == true, Host.SetRemoteAsync))
+            {
+                SetWebControlStatus("Hoop for Terminal 还没有确认开启网页控制，请稍后再试。");
+                return;
+            }
+            var hosts = await api.HostsAsync();
+            if (ReferenceEquals(Api, api) && hosts is { } reported && Host.Hello is { } live &&
+                TerminalWebControl.ConnectedTo(live, api.Address) &&
+                HoopHost.Devices(reported, null).Any(row => row.Id == live.HostId && row.Online))
+            {
+                webControlConfirmedOrigin = api.Origin;
+                SetWebControlStatus("你的 Hoop 已确认这台电脑在线。手机或其他设备登录同一账号后，选择这台电脑即可发消息执行任务。");
+            }
+            else SetWebControlStatus("已开启网页控制，正在等待你的 Hoop 确认这台电脑在线。");
+        }
+        catch (Exception error) when (error is TerminalHostException or HoopConnectionException or HttpRequestException or IOException)
+        {
+            SetWebControlStatus("网页控制没有开启：" + error.Message);
+        }
+        finally { ConnectingWebControl = false; Changed?.Invoke(); }
+    }
+
+    /// <summary>
     /// Finds the first Sent record stored under "conversation#" keys, which is where terminal
     /// prompts keep their pending copies.
     /// </summary>
     public (string Id, HoopDraft Draft)? UncertainPrompt =>
         Local.Drafts(Origin)
             .Where(pair => pair.Conversation.StartsWith(Conversation + "#", StringComparison.Ordinal)
-                && pair.Draft.Delivery == HoopDelivery.Sent)
+                && pair.Draft.Delivery == HoopDelivery.Uncertain)
             .Select(pair => ((string Conversation, HoopDraft Draft)?)pair)
             .FirstOrDefault()
             is { } value ? (value.Conversation, value.Draft) : null;
@@ -545,7 +610,7 @@ public sealed partial class HoopRemoteModel
                         ? "请输入验证器中的动态验证码，或一枚恢复码。"
                         : "验证码不正确或已使用，请重新输入。";
                     return false;
-                case HoopLoginResult.InvalidCredentials:
+                case HoopLoginResult.Rejected:
                     RecoveryKind = HoopConnectionErrorKind.Authentication;
                     State = HoopConnectionState.Recovery;
                     SignInMessage = "用户名或密码不对。请再试一次。";
@@ -618,7 +683,7 @@ public sealed partial class HoopRemoteModel
             Changed?.Invoke();
         }
     }
-    public void SaveDraft(string text, HoopDelivery delivery = HoopDelivery.None)
+    public void SaveDraft(string text, HoopDelivery delivery = HoopDelivery.Editing)
     {
         try { Local.SetDraft(new(text, delivery, Draft.Images), Origin, Conversation); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException)
@@ -877,8 +942,8 @@ public sealed partial class HoopRemoteModel
                 .Select(item => item.Conversation);
             var local = keep.Concat(occupied).Distinct().ToArray();
             var created = await api.CreateConversationAsync(
-                ids: local.Length == 0 ? null : local,
-                clean: true);
+                beside: local.Length == 0 ? null : local,
+                activate: true);
             // The result arrived after a navigation, reconnect or newer create, and is dropped.
             if (stamp != generation || !ReferenceEquals(Api, api) || token != navigation) return null;
             if (Conversations.All(item => item.Id != created.Id))
@@ -1231,7 +1296,7 @@ public sealed partial class HoopRemoteModel
         if (text.Length == 0 || Busy || submitting || Attaching || CreatingConversation || LoadingConversation) return;
         // A Sent draft means an earlier send may already have reached Hoop; sending again could
         // post the same prompt twice, so the user has to resolve it first.
-        if (Draft.Delivery == HoopDelivery.Sent)
+        if (Draft.Delivery == HoopDelivery.Uncertain)
         {
             Notice = "发送结果尚未确认。请先查看这个对话，再在草稿恢复中决定是否重发。";
             Changed?.Invoke();
@@ -1256,12 +1321,12 @@ public sealed partial class HoopRemoteModel
                 // A draft has no server record yet. It is created first and the text is moved
                 // under the new id, then the draft slot is emptied, so the text lives under
                 // exactly one key at any time.
-                var created = await api.CreateConversationAsync(clean: true);
+                var created = await api.CreateConversationAsync(activate: true);
                 // The user switched conversation or connection while the create was in flight;
                 // stop here so this prompt is not sent into a conversation the user is no longer
                 // viewing.
                 if (!ReferenceEquals(Api, api) || Conversation != initial) return;
-                Local.SetDraft(new(text, HoopDelivery.None, queued), Origin, created.Id);
+                Local.SetDraft(new(text, HoopDelivery.Editing, queued), Origin, created.Id);
                 Local.SetDraft(HoopDraft.Empty, Origin, "draft");
                 // A model choice made on the draft is carried over to the new id; otherwise
                 // SaveSubscriptionChoiceAsync would find nothing under the new key.
@@ -1284,7 +1349,7 @@ public sealed partial class HoopRemoteModel
                 defaultEffort = SelectedEffort;
             }
             // 先把草稿标成已发出再开始发送，结果不明时不会被自动重发。
-            Local.SetDraft(new(text, HoopDelivery.Sent, queued), destination, conversation);
+            Local.SetDraft(new(text, HoopDelivery.Uncertain, queued), destination, conversation);
             Notice = string.Empty;
             Changed?.Invoke();
             StartChat(api, conversation, destination, text, queued);
@@ -1296,10 +1361,77 @@ public sealed partial class HoopRemoteModel
             // For these kinds the message could not have gone through, so the draft is reset to
             // editable (delivery None). For other errors it stays Sent, because the outcome is not
             // known.
-            if (error is HoopConnectionException connection && connection.Kind is HoopConnectionErrorKind.Authentication or HoopConnectionErrorKind.WriteDenied or HoopConnectionErrorKind.Incompatible) SaveDraft(text);
+            if (error is HoopConnectionException connection && connection.Kind is HoopConnectionErrorKind.Authentication or HoopConnectionErrorKind.Rejected or HoopConnectionErrorKind.Incompatible) SaveDraft(text);
             Fail(error);
         }
         finally { submitting = false; }
+    }
+
+    /// <summary>
+    /// Sends the draft as a task to the chosen machine. The text is first kept as an Uncertain
+    /// record under "conversation#id" and the editable draft emptied, so a send whose outcome is
+    /// unknown can be resent or released through UncertainPrompt instead of being sent twice.
+    /// </summary>
+    private async Task SendTerminalAsync()
+    {
+        var text = Draft.Text.Trim();
+        var images = Draft.Images;
+        if (text.Length == 0 || submitting || Attaching || CreatingConversation || LoadingConversation ||
+            Target is not { } machine) return;
+        if (UncertainPrompt is not null || Draft.Delivery == HoopDelivery.Uncertain)
+        {
+            Notice = "上一条任务是否送达尚未确认。请先在草稿恢复中重发或放回草稿。";
+            Changed?.Invoke();
+            return;
+        }
+        if (Api is not { } api || !Connected)
+        {
+            SaveDraft(text, HoopDelivery.Queued);
+            Notice = "已保存草稿；连接恢复后会发送到你的 Hoop。";
+            Changed?.Invoke();
+            return;
+        }
+        // Images go only to Hoop itself; this computer and other devices take none, and the draft
+        // keeps them.
+        if (images?.Count > 0 && machine != "hoop")
+        {
+            Notice = machine == "local"
+                ? "本机任务暂不支持图片附件；原草稿和图片已保留。"
+                : "此远程设备尚不支持图片附件；原草稿和图片已保留。";
+            Changed?.Invoke();
+            return;
+        }
+        submitting = true;
+        var conversation = Conversation;
+        var id = Guid.NewGuid().ToString("n");
+        try
+        {
+            if (conversation == "draft")
+            {
+                // As in SendAsync, the text is moved under the new id before the draft slot is
+                // emptied; the first prompt names the conversation.
+                var created = await api.CreateConversationAsync();
+                if (!ReferenceEquals(Api, api) || Conversation != conversation) return;
+                Local.SetDraft(new(text, HoopDelivery.Editing, images), Origin, created.Id);
+                Local.SetDraft(HoopDraft.Empty, Origin, "draft");
+                Conversation = conversation = created.Id;
+                PersistComposerSettings();
+                _ = Quiet(TitleAsync(api, conversation, text));
+            }
+            await SaveSubscriptionChoiceAsync(api, conversation);
+            MarkUsed(conversation);
+            ShareModelOf(conversation);
+            var record = conversation + "#" + id;
+            Local.SetDraft(new(text, HoopDelivery.Uncertain, images) { PromptId = id }, Origin, record);
+            Local.SetDraft(HoopDraft.Empty, Origin, conversation);
+            Run = TerminalRunFold.OwnerSent(Run, id, text, TerminalRunPhase.Starting);
+            Notice = string.Empty;
+            Changed?.Invoke();
+            if (machine == "local") await SendLocalAsync(conversation, id, text, record);
+            else await SendRemoteAsync(conversation, machine, id, text, record, images, null);
+        }
+        catch (Exception error) when (error is not OperationCanceledException) { Fail(error); }
+        finally { submitting = false; Changed?.Invoke(); }
     }
 
     public async Task ResendUncertainAsync()
@@ -1315,7 +1447,7 @@ public sealed partial class HoopRemoteModel
             // restart; otherwise its state is only flipped back to Sending.
             if (!Run.Entries.Any(entry => entry.Kind == TerminalRunEntryKind.Owner && entry.Id == id))
             {
-                Run = TerminalRunFold.OwnerSent(Run, id, draft.Text, TerminalRunPhase.Sending);
+                Run = TerminalRunFold.OwnerSent(Run, id, draft.Text, TerminalRunPhase.Starting);
             }
             else Run = TerminalRunFold.Prompt(Run, id, HoopPromptState.Sending);
             Changed?.Invoke();
@@ -1344,7 +1476,7 @@ public sealed partial class HoopRemoteModel
         {
             Notice = "草稿尚未保存，请复制保留文字并检查本机储存空间。";
         }
-        if (draft.PromptId is { } id) Run = TerminalRunFold.Prompt(Run, id, HoopPromptState.None);
+        if (draft.PromptId is { } id) Run = TerminalRunFold.Prompt(Run, id, HoopPromptState.Failed);
         Changed?.Invoke();
     }
 
@@ -1368,7 +1500,7 @@ public sealed partial class HoopRemoteModel
             Unsent(conversation, id, text, record, "这台电脑还没有登记到当前 Hoop。");
             return;
         }
-        if (!HoopLocalExecutionRoute.IsAvailable(Host.Hello, api.Address))
+        if (!TerminalWebControl.ConnectedTo(Host.Hello, api.Address))
         {
             Unsent(conversation, id, text, record,
                 HoopLocalExecutionRoute.Refusal(Host.Hello, api.Address));
@@ -1419,6 +1551,43 @@ public sealed partial class HoopRemoteModel
         await SendRemoteAsync(conversation, HoopTarget.Device(hostId), id, text, record, null, opaque);
     }
 
+    /// <summary>
+    /// Hands the prompt to Hoop for "hoop" itself or a device, in the opaque workspace when one is
+    /// given. Acceptance clears the record and attaches the live run; a refusal that cannot have
+    /// started the task restores the draft; any other failure keeps the record Uncertain.
+    /// </summary>
+    private async Task SendRemoteAsync(string conversation, string target, string id, string text,
+        string record, IReadOnlyList<string>? images, string? opaque)
+    {
+        if (Api is not { } api || !Connected)
+        {
+            Unsent(conversation, id, text, record, "当前未连接你的 Hoop，任务没有发出。");
+            return;
+        }
+        var model = AvailableModels.Any(item => item.Id == SelectedModel) ? SelectedModel : null;
+        try
+        {
+            var (_, state) = await api.StartCodeAsync(conversation, text, opaque ?? WorkspacePath,
+                HoopTarget.HostId(target), Agency, id, Runner, images: images, effort: SelectedEffort, model: model);
+            Received(conversation, id, state ?? "accepted", record);
+            if (Conversation == conversation && ReferenceEquals(Api, api) && stream is null) Attach(true);
+        }
+        // Refused before anything ran: sign-in, address, certificate, busy, or a 4xx answer.
+        catch (HoopConnectionException refused) when (
+            refused.Kind is not (HoopConnectionErrorKind.Offline or HoopConnectionErrorKind.Rejected) ||
+            refused.Status is >= 400 and < 500)
+        {
+            Unsent(conversation, id, text, record, refused.Message);
+            if (refused.Kind == HoopConnectionErrorKind.Authentication) Fail(refused);
+        }
+        catch (Exception error) when (error is HoopConnectionException or HttpRequestException or TaskCanceledException)
+        {
+            if (Conversation == conversation) Run = TerminalRunFold.Prompt(Run, id, HoopPromptState.Uncertain);
+            Notice = "没能确认任务是否送达你的 Hoop。请先查看这个对话，再决定重发或放回草稿。";
+            Changed?.Invoke();
+        }
+    }
+
     private void Received(string conversation, string id, string state, string record)
     {
         try { Local.ClearDraft(Origin, record); }
@@ -1440,7 +1609,7 @@ public sealed partial class HoopRemoteModel
             // Restores the recorded text, or the sent text when the record is empty, into the
             // editable draft and drops the Sent record, so the prompt can be edited and sent
             // again.
-            Local.SetDraft(HoopDraft.RestoreEditing(current, recorded.Text.Length > 0 ? recorded : new(text, HoopDelivery.None, null)), Origin, conversation);
+            Local.SetDraft(HoopDraft.RestoreEditing(current, recorded.Text.Length > 0 ? recorded : new(text, HoopDelivery.Editing, null)), Origin, conversation);
             Local.ClearDraft(Origin, record);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException) { }
@@ -1560,7 +1729,7 @@ public sealed partial class HoopRemoteModel
 
     public async Task AttachFileAsync(string path)
     {
-        if (Api is not { } api || !Connected || Busy || Draft.Delivery == HoopDelivery.Sent)
+        if (Api is not { } api || !Connected || Busy || Draft.Delivery == HoopDelivery.Uncertain)
         {
             Notice = "请先连接你的 Hoop；原文件仍在这台电脑。";
             Changed?.Invoke();
@@ -1743,7 +1912,7 @@ public sealed partial class HoopRemoteModel
         if (history.Conv != id) throw HoopConnectionException.Incompatible();
         var loaded = history.Messages.Where(message => message.Text.Length > 0)
             .Select(message => new HoopTranscriptMessage(
-                message.Owner ? HoopTranscriptRole.You : HoopTranscriptRole.Assistant, message.Text,
+                message.Owner ? HoopTranscriptRole.Owner : HoopTranscriptRole.Assistant, message.Text,
                 message.Ms, message.Tokens)).ToList();
         // Older pages go in front of what is shown; a first load replaces the list.
         Messages = older ? [.. loaded, .. Messages] : loaded;
@@ -1812,7 +1981,7 @@ public sealed partial class HoopRemoteModel
                 // The draft is cleared even after the user has switched away, but the transcript
                 // is touched only while the same Api and conversation are shown.
                 if (!ReferenceEquals(Api, api) || Conversation != conversation) return;
-                Messages.Add(new HoopTranscriptMessage(HoopTranscriptRole.You, text));
+                Messages.Add(new HoopTranscriptMessage(HoopTranscriptRole.Owner, text));
                 LiveStartedAt ??= DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 Changed?.Invoke();
             }),

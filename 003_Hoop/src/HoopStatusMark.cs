@@ -1,4 +1,9 @@
 using System.Windows.Automation;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Shapes;
 
 namespace Hoop;
 
@@ -40,11 +45,11 @@ public sealed class HoopStatusMark
         AutomationProperties.SetName(Element, label.Text);
         Color color = phase switch
         {
-            HoopCore.TerminalRunPhase.Blocked => HoopAppearance.Failure,
-            HoopCore.TerminalRunPhase.Interrupted or HoopCore.TerminalRunPhase.Cancelled => HoopAppearance.Warning,
-            HoopCore.TerminalRunPhase.Permission or HoopCore.TerminalRunPhase.Gate => HoopAppearance.Gate,
+            HoopCore.TerminalRunPhase.Failed => HoopAppearance.Failure,
+            HoopCore.TerminalRunPhase.Disconnected or HoopCore.TerminalRunPhase.Stopped => HoopAppearance.Warning,
+            HoopCore.TerminalRunPhase.WaitingApproval or HoopCore.TerminalRunPhase.WaitingAnswer => HoopAppearance.Gate,
             HoopCore.TerminalRunPhase.Idle => HoopAppearance.Secondary,
-            HoopCore.TerminalRunPhase.Succeeded => HoopAppearance.Success,
+            HoopCore.TerminalRunPhase.Done => HoopAppearance.Success,
             _ => HoopAppearance.Agent
         };
         SolidColorBrush brush = new(color);
@@ -52,7 +57,7 @@ public sealed class HoopStatusMark
         brush.Freeze();
         ring.Stroke = brush;
         dot.Fill = brush;
-        bool moves = phase is HoopCore.TerminalRunPhase.Working or HoopCore.TerminalRunPhase.UsingFile or HoopCore.TerminalRunPhase.RunningTest or HoopCore.TerminalRunPhase.Thinking or HoopCore.TerminalRunPhase.Resuming;
+        bool moves = phase is HoopCore.TerminalRunPhase.Running or HoopCore.TerminalRunPhase.Thinking;
         // Only active phases get the dashed ring; the dashes are what make the rotation visible.
         ring.StrokeDashArray = moves ? new() { 7, 2.2 } : null;
         // The ring turns only when Windows client-area animation is on, so users who turn

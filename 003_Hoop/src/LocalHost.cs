@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows.Threading;
+using System.IO;
 namespace Hoop;
 
 /// <summary>
@@ -65,6 +66,23 @@ public sealed class LocalHost
                 && value.RootElement.TryGetProperty("hoop", out JsonElement hoop)
                 && hoop.ValueKind == JsonValueKind.String
                     ? hoop.GetString() : null;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { return null; }
+    }
+
+    /// <summary>Whether this computer's host asks before risky steps, as its settings last recorded; null when it has not said.</summary>
+    public static bool? KnownApprovals()
+    {
+        try
+        {
+            string path = Path.Combine(Home, "host-settings.json");
+            if (!File.Exists(path)) return null;
+            using JsonDocument value = JsonDocument.Parse(File.ReadAllBytes(path));
+            // Only a JSON true or false under "approvals" counts; any other shape yields null.
+            return value.RootElement.ValueKind == JsonValueKind.Object
+                && value.RootElement.TryGetProperty("approvals", out JsonElement approvals)
+                && approvals.ValueKind is JsonValueKind.True or JsonValueKind.False
+                    ? approvals.GetBoolean() : null;
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { return null; }
     }

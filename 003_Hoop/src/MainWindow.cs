@@ -34,7 +34,7 @@ public partial class MainWindow : Window,IHoopShell
     /// The pending source is cleared before Show, so the Update that Show can trigger does not
     /// present it twice.
     /// </summary>
-    void OpenPendingNetworkImport(){if(!IsLoaded||DoorRequired||pendingNetworkImport is not{} source)return;pendingNetworkImport=null;Show(HoopPage.Network);network?.PresentImport(source);}
+    void OpenPendingNetworkImport(){if(!IsLoaded||DoorRequired||pendingNetworkImport is not{} source)return;pendingNetworkImport=null;Show(HoopPage.Network);network?.PresentImport(source,null);}
     public HoopPage Page{get;private set;}=HoopPage.Home;
     SettingsPage settings;NetworkPage network;HoopApi provisionedFor;DoorPage door;OwnerLogin login;bool hoopPageOpen,newConversationPending;string observedAppearance="",pendingNetworkImport;
     WebWorkspace workspace;bool webPreferred,modelStarted,restoringLogin,startupBlocked,exiting,closed;TrayIcon tray;WindowState trayRestoreState;Task webHostStartup;HoopConnectionState lastState;
@@ -156,7 +156,7 @@ public partial class MainWindow : Window,IHoopShell
         restoringLogin=false;
         // A transient failure must not present the sign-in surface as though the saved address had
         // been rejected. Give the user a deliberate retry path instead.
-        if(!Model.SignedIn&&Model.Api is not null&&Model.State==HoopConnectionState.Recovery&&Model.RecoveryKind!=HoopConnectionErrorKind.SignInRequired)
+        if(!Model.SignedIn&&Model.Api is not null&&Model.State==HoopConnectionState.Recovery&&Model.RecoveryKind!=HoopConnectionErrorKind.Authentication)
         {
             startupBlocked=true;StartupText.Text="暂时无法连接你的 Hoop。你的登录和草稿仍然保留，可以重新连接。";
             StartupProgress.Visibility=Visibility.Collapsed;StartupRecovery.Visibility=Visibility.Visible;return;
@@ -406,9 +406,9 @@ public partial class MainWindow : Window,IHoopShell
             // A remembered close choice is read from the setting. If none is stored, the dialog
             // asks and the answer is saved for next time.
             var action=HoopCloseBehavior.Resolve(HoopSettings.Text("hoop.window.close"),()=>CloseChoiceDialog.Choose(this),value=>HoopSettings.SetText("hoop.window.close",value));
-            // Any result other than Quit cancels the close. Only Tray hides the window; any other
+            // Any result other than Exit cancels the close. Only Minimize hides the window; any other
             // choice simply leaves it open.
-            if(action!=HoopCloseAction.Quit){e.Cancel=true;if(action==HoopCloseAction.Tray)MinimizeToTray();return;}
+            if(action!=HoopCloseAction.Exit){e.Cancel=true;if(action==HoopCloseAction.Minimize)MinimizeToTray();return;}
         }
         // closed is set before teardown so that CompleteStartup, Update and RestoreFromTray become
         // no-ops during and after disposal.
@@ -453,7 +453,7 @@ public partial class MainWindow : Window,IHoopShell
         {
             // The user chooses when to retry. Do not flicker back into a half-empty
             // shell or a sign-in prompt unless the server has authoritatively decided it.
-            if(Model.SignedIn||Model.RecoveryKind==HoopConnectionErrorKind.SignInRequired)CompleteStartup();
+            if(Model.SignedIn||Model.RecoveryKind==HoopConnectionErrorKind.Authentication)CompleteStartup();
             return;
         }
         RefreshInstalledUpdate();

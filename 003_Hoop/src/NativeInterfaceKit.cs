@@ -36,7 +36,7 @@ public interface IHoopShell {
 /// <summary>
 /// Enum values may be stored or compared by number, so new pages are safest appended at the end.
 /// </summary>
-public enum HoopPage { Overview, Desk, Home, Files, Memory, Calendar, Tasks, Mail, Talk, Contacts, Study, Reader, FilePreview, Previews, Phone, Finance, Trade, Browser, Desktop, Apps, Spaces, Network, Settings, SharedSettings, Door, Drafts, NavigationSettings }
+public enum HoopPage { Overview, Desk, Home, Files, Memory, Calendar, Tasks, Mail, Talk, Contacts, Study, Reader, FilePreview, Previews, Phone, Finance, Trade, Browser, Desktop, Apps, Spaces, Network, Settings, SharedSettings, Door, Drafts, NavigationSettings, Catalog }
 
 internal static class NativeDesignTokens {
 	/// <summary>

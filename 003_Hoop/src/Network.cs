@@ -186,7 +186,7 @@ public sealed class OwnerCookieSource
 			created.IsSecure=cookie.Secure;created.IsHttpOnly=false;created.SameSite=Microsoft.Web.WebView2.Core.CoreWebView2CookieSameSiteKind.None;
 			// A cookie whose expiry is already past is written without an expiry, so it becomes a
 			// session cookie rather than expiring at once.
-			if(cookie.Expires>now)created.Expires=cookie.Expires.UtcDateTime;
+			if(cookie.Expires>now)created.Expires=cookie.Expires.Value.UtcDateTime;
 			native.Add(created);
 		}
 		foreach(var cookie in native)manager.AddOrUpdateCookie(cookie);
@@ -201,7 +201,7 @@ public sealed class OwnerCookieSource
 		var removed=false;
 		foreach(var cookie in stale.Where(cookie=>cookie.Domain.Trim('.').Equals(host,StringComparison.OrdinalIgnoreCase)&&cookie.Name is "gram_session"or "hoop_session"))
 		{
-			manager.DeleteCookies(cookie.Name,cookie.Domain,cookie.Path);
+			manager.DeleteCookiesWithDomainAndPath(cookie.Name,cookie.Domain,cookie.Path);
 			removed=true;
 		}
 		// The snapshot is cleared for every host, not only the one whose cookies were deleted. It

@@ -553,7 +553,7 @@ public sealed class NetworkPage
         string content;
         // The token is default, so this fetch cannot be cancelled from here.
         try { content = await api.VpnProfileAsync(default); }
-        catch (HoopConnectionException e) when (e.Kind == HoopConnectionErrorKind.UnsupportedCustomProfileSchema)
+        catch (HoopConnectionException e) when (e.Kind == HoopConnectionErrorKind.Incompatible)
         {
             // An unsupported profile schema: keep using an existing 我的 Hoop profile.
             if (profiles.FirstOrDefault(item => item.Name == MyHoop)?.Id is { } existing)

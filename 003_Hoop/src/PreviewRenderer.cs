@@ -21,8 +21,8 @@ public static class PreviewRenderer
         var preview = HoopPreviewPage.Decode(name);
         switch (preview.Target)
         {
-            case HoopPreviewTarget.Connection:
-            case HoopPreviewTarget.Security:
+            case HoopPreviewTarget.Apps:
+            case HoopPreviewTarget.Network:
             case HoopPreviewTarget.Settings:
             case HoopPreviewTarget.Door:
             case HoopPreviewTarget.Drafts:
@@ -110,27 +110,27 @@ public static class PreviewRenderer
         HoopPreviewTarget.Desk => HoopPage.Desk,
         HoopPreviewTarget.Desktop => HoopPage.Desktop,
         HoopPreviewTarget.Files => HoopPage.Files,
-        HoopPreviewTarget.Photos => HoopPage.FilePreview,
+        HoopPreviewTarget.FilePreview => HoopPage.FilePreview,
         HoopPreviewTarget.Previews => HoopPage.Previews,
         HoopPreviewTarget.Memory => HoopPage.Memory,
         HoopPreviewTarget.Calendar => HoopPage.Calendar,
         HoopPreviewTarget.Tasks => HoopPage.Tasks,
-        HoopPreviewTarget.Email => HoopPage.Mail,
-        HoopPreviewTarget.Video => HoopPage.Talk,
+        HoopPreviewTarget.Mail => HoopPage.Mail,
+        HoopPreviewTarget.Talk => HoopPage.Talk,
         HoopPreviewTarget.Contacts => HoopPage.Contacts,
-        HoopPreviewTarget.Coursework => HoopPage.Study,
+        HoopPreviewTarget.Study => HoopPage.Study,
         HoopPreviewTarget.Reader => HoopPage.Reader,
         HoopPreviewTarget.Phone => HoopPage.Phone,
-        HoopPreviewTarget.Expenses => HoopPage.Finance,
-        HoopPreviewTarget.StockTrading => HoopPage.Trade,
-        HoopPreviewTarget.Web => HoopPage.Browser,
-        HoopPreviewTarget.Security => HoopPage.Network,
+        HoopPreviewTarget.Finance => HoopPage.Finance,
+        HoopPreviewTarget.Trade => HoopPage.Trade,
+        HoopPreviewTarget.Browser => HoopPage.Browser,
+        HoopPreviewTarget.Network => HoopPage.Network,
         HoopPreviewTarget.Door => HoopPage.Door,
         HoopPreviewTarget.Settings => HoopPage.Settings,
-        HoopPreviewTarget.AISettings => HoopPage.SharedSettings,
+        HoopPreviewTarget.SharedSettings => HoopPage.SharedSettings,
         HoopPreviewTarget.Drafts => HoopPage.Drafts,
-        HoopPreviewTarget.Extensions => HoopPage.Spaces,
-        HoopPreviewTarget.Connection => HoopPage.Apps,
+        HoopPreviewTarget.Spaces => HoopPage.Spaces,
+        HoopPreviewTarget.Apps => HoopPage.Apps,
         _ => HoopPage.Home,
     };
 
@@ -146,10 +146,10 @@ public static class PreviewRenderer
             model.Conversations = new[]
             {
                 new HoopConversation("fixture-one", "继续我的产品工作：把 Hoop 的首页整理成可长期使用的形态",
-                    false, new[] { "chat" }),
+                    false, new[] { "chat" }, null, null, null),
                 new HoopConversation("fixture-two", "昨天读过的文档", false, new[] { "chat" },
-                    Json("{\"state\":\"needs-review\"}")),
-                new HoopConversation("fixture-three", "给这台电脑连接 VPN 的网络配置复查", true, new[] { "chat" }),
+                    Json("{\"state\":\"needs-review\"}"), null, null),
+                new HoopConversation("fixture-three", "给这台电脑连接 VPN 的网络配置复查", true, new[] { "chat" }, null, null, null),
             };
             model.Conversation = "fixture-one";
             model.Notice = "上次发送结果待确认，草稿仍保留。请查看此对话，再到设置 → 本机草稿决定是否重发。";
@@ -164,7 +164,7 @@ public static class PreviewRenderer
         if (name.Contains("conversation", System.StringComparison.Ordinal))
             model.Messages = new System.Collections.Generic.List<HoopCore.Markdown.HoopTranscriptMessage>
             {
-                new HoopCore.Markdown.HoopTranscriptMessage(HoopCore.Markdown.HoopTranscriptRole.User,
+                new HoopCore.Markdown.HoopTranscriptMessage(HoopCore.Markdown.HoopTranscriptRole.Owner,
                     "继续我在 Hoop 上开始的产品工作。"),
                 new HoopCore.Markdown.HoopTranscriptMessage(HoopCore.Markdown.HoopTranscriptRole.Assistant,
                     "## 从哪里继续\n\n上次停在 **VPN 配置复查**，还剩两件事：\n\n1. 确认 TUN 接管 DNS\n" +

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Threading;
 using HoopCore;
+using System.IO;
 
 namespace Hoop;
 

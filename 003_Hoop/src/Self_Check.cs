@@ -1,5 +1,7 @@
 using System.Text.Json;
 using HoopCore;
+using System.IO;
+using System.Net.Http;
 
 namespace Hoop;
 
@@ -217,28 +219,28 @@ internal static class TerminalWorkCheck
                 "Do not modify any other files.";
             var id = Guid.NewGuid().ToString("n");
             // The prompt is recorded as sent under id before starting, and the same id is passed
-            // as Delivery.
-            run = TerminalRunFold.OwnerSent(run, id, prompt, TerminalRunPhase.Sending);
+            // as PromptId.
+            run = TerminalRunFold.OwnerSent(run, id, prompt, TerminalRunPhase.Starting);
             session = await client.StartAsync(new TerminalHostStart(
                 Guid.NewGuid().ToString("n"), Path.GetFullPath(folder), "full",
-                Prompt: prompt, Delivery: id, Runtime: "hoop"));
+                Prompt: prompt, PromptId: id, Runner: "hoop"));
             await client.AttachAsync(session);
-            // Polls every 500 ms for up to 120 s and stops early on Settled, Blocked or Failed. On
+            // Polls every 500 ms for up to 120 s and stops early on Done or Failed. On
             // timeout the phase stays as it was and the run counts as failed.
             var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(120);
             while (DateTime.UtcNow < deadline)
             {
                 await Task.Delay(500);
-                if (run.Phase == TerminalRunPhase.Settled ||
-                    run.Phase is TerminalRunPhase.Blocked or TerminalRunPhase.Failed)
+                if (run.Phase == TerminalRunPhase.Done ||
+                    run.Phase is TerminalRunPhase.Failed)
                     break;
             }
             var wrote = File.Exists(file) &&
                 (await File.ReadAllTextAsync(file)).Trim() == "HOOP-WORK-OK";
             var replied = run.Entries.Any((entry) =>
-                entry.Kind == TerminalRunEntryKind.Assistant && entry.Text.Length > 0);
-            // The file content, an assistant reply and the Settled phase are all required.
-            var success = wrote && replied && run.Phase == TerminalRunPhase.Settled;
+                entry.Kind == TerminalRunEntryKind.Hoop && entry.Text.Length > 0);
+            // The file content, an assistant reply and the Done phase are all required.
+            var success = wrote && replied && run.Phase == TerminalRunPhase.Done;
             Console.WriteLine($"work-check file={wrote} reply={replied} phase={run.Phase}");
             // The session is stopped only after success, while Drop in finally always runs.
             if (success)

@@ -158,23 +158,23 @@ public static class SharedPageProbe
                     HoopShellProtocol.TryParse(e.WebMessageAsJson, out var request) &&
                     request is not null)
                 {
-                    // The OS-facing capabilities are stubbed here: every OS feature reports false,
-                    // bridge commands and external opens do nothing, and disconnect is always
-                    // confirmed. ClientDevice is read through a lambda, so each message sees the
-                    // value set for the current request.
+                    // The window and session capabilities are stubbed here: the window state reports
+                    // every OS feature false, window actions and theme changes do nothing, and logout
+                    // is always confirmed. ClientDevice is read through a lambda, so each message
+                    // sees the value set for the current request.
                     var response = await SharedPageShell.DispatchAsync(request, new(
                         origin,
-                        ProfileReady: true,
-                        LoadOsSupport: () => new
+                        Online: true,
+                        WindowState: () => new
                         {
                             autostart = false,
                             notifications = false,
                             deepLinks = false,
                             tray = false
                         },
-                        SendBridgeCommand: static (_, _) => { },
-                        ConfirmDisconnectAsync: static () => Task.FromResult(true),
-                        OpenExternal: _ => { },
+                        WindowAction: static (_, _) => { },
+                        Logout: static () => Task.FromResult(true),
+                        Theme: _ => { },
                         ClientDevice: () => clientDevice));
                     var json = JsonSerializer.Serialize(response);
                     _ = core.ExecuteScriptAsync(

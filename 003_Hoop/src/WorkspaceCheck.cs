@@ -15,7 +15,7 @@ public static class WorkspaceCheck
         string? value = new HoopLocalState().Address;
         // The null check also covers a parse that reports success without an address.
         if (!HoopAddress.TryParse(value ?? "", out HoopAddress? address) || address is null) return 2;
-        OwnerCookieSource cookies = new(isolated: false);
+        OwnerCookieSource cookies = new(preview: false);
         cookies.Use(address);
         // Cookies are refreshed before the client is built so it starts with the current session.
         await cookies.RefreshAsync();

@@ -111,6 +111,24 @@ public static class HoopCookieJar
 
     public static string Header(IEnumerable<(string Name, string Value)> cookies)
         => string.Join("; ", cookies.Select(cookie => $"{cookie.Name}={cookie.Value}"));
+
+    /// <summary>The session cookie names: their values are the owner's sign-in and never shown.</summary>
+    public static readonly IReadOnlyList<string> Masked = ["gram_session", "hoop_session"];
+
+    /// <summary>
+    /// The cookies the jar keeps, as HoopLogin accepts a sign-in: only names in the family, not yet
+    /// expired and with a value; session cookies first, then the other family cookies.
+    /// </summary>
+    public static IReadOnlyList<HoopCookie> Accepted(
+        IEnumerable<HoopCookie> cookies,
+        IReadOnlyList<string> sessions,
+        IReadOnlyList<string> family)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var kept = cookies.Where(cookie => family.Contains(cookie.Name)
+            && !(cookie.Expires is { } expires && expires <= now) && cookie.Value.Length > 0).ToList();
+        return [.. kept.Where(cookie => sessions.Contains(cookie.Name)), .. kept.Where(cookie => !sessions.Contains(cookie.Name))];
+    }
 }
 
 public sealed record HoopDeskPane(string Id, string Conversation);

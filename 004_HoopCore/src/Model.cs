@@ -150,7 +150,7 @@ public sealed partial class HoopConnectionException : Exception {
   };
 
   /// Friendly text for a bare error with no context.
-  public static string Describe(HoopConnectionErrorKind kind, int status) => kind switch {
+  public static string Describe(HoopConnectionErrorKind kind, int status = 0) => kind switch {
     HoopConnectionErrorKind.Address => "请输入你的 Hoop 地址，例如 name.example。账户网站不是你的 Hoop。",
     HoopConnectionErrorKind.Authentication => "登录已失效，请重新登录你的 Hoop。草稿已保留。",
     HoopConnectionErrorKind.Offline => "暂时联系不上你的 Hoop。检查网络后重试，或继续写本机草稿。",
