@@ -37,7 +37,7 @@ public static class HoopAppearance
             sharedTheme = cached.Mode;
             // Only this one origin may carry a site appearance; a cached appearance for any other
             // origin is dropped.
-            sanAppearance = origin == "https://app.example" ? cached.San : null;
+            sanAppearance = origin == SanAppearance.Origin ? cached.San : null;
             ReduceMotion = cached.ReduceMotion;
             ReduceTransparency = cached.ReduceTransparency;
             Apply();
@@ -52,7 +52,7 @@ public static class HoopAppearance
         if (HoopSettings.ReadOnly) return;
         string value = JsonSerializer.Serialize(new CachedAppearance(
             preferences.AppearanceMode, preferences.ReduceMotion,
-            preferences.ReduceTransparency, origin == "https://app.example" ? appearance : null));
+            preferences.ReduceTransparency, origin == SanAppearance.Origin ? appearance : null));
         // Comparing the serialised text avoids rewriting settings when nothing changed.
         if (HoopSettings.Text("appearance:" + origin) != value) HoopSettings.SetText("appearance:" + origin, value);
     }

@@ -718,13 +718,13 @@ public sealed partial class HoopRemoteModel
             var listRead = api.ConversationsAsync();
             var composerRead = Safe(api.ComposerAsync());
             var navigationPreferencesRead = ReadNavigationPreferencesAsync(api);
-            var appearanceRead = api.Origin == "https://appearance.example"
+            var appearanceRead = api.Origin == SanAppearance.Origin
                 ? Safe(SanAppearance.ReadAsync(api)) : Task.FromResult<SanAppearance?>(null);
             await Task.WhenAll(identityRead, listRead, composerRead, navigationPreferencesRead, appearanceRead);
             if (!Current()) return;
             var identity = await identityRead;
             var list = await listRead;
-            SanAppearance = api.Origin == "https://appearance.example"
+            SanAppearance = api.Origin == SanAppearance.Origin
                 ? (await appearanceRead ?? SanAppearance) : null;
             Identity = identity.Name;
             Conversations = list.Conversations;
@@ -1119,7 +1119,7 @@ public sealed partial class HoopRemoteModel
         if (Api is not { } api || !Connected) return;
         var shared = await Safe(api.ComposerAsync());
         if (shared is null || !ReferenceEquals(Api, api)) return;
-        SanAppearance = api.Origin == "https://appearance.example"
+        SanAppearance = api.Origin == SanAppearance.Origin
             ? await Safe(SanAppearance.ReadAsync(api)) ?? SanAppearance : null;
         await ReadNavigationPreferencesAsync(api);
         if (!ReferenceEquals(Api, api)) return;

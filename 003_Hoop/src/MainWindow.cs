@@ -466,7 +466,7 @@ public partial class MainWindow : Window,IHoopShell
             if(observedAppearance!=appearanceKey)
             {
                 observedAppearance=appearanceKey;
-                HoopAppearance.SharedAccessibility(uiPreferences.ReduceMotion,uiPreferences.ReduceTransparency);HoopAppearance.SanTheme(signedIn.Origin=="https://home.example"?Model.SanAppearance:null);HoopAppearance.SharedTheme(uiPreferences.AppearanceMode);
+                HoopAppearance.SharedAccessibility(uiPreferences.ReduceMotion,uiPreferences.ReduceTransparency);HoopAppearance.SanTheme(signedIn.Origin==SanAppearance.Origin?Model.SanAppearance:null);HoopAppearance.SharedTheme(uiPreferences.AppearanceMode);
                 HoopAppearance.RememberForOrigin(signedIn.Origin,uiPreferences,Model.SanAppearance);
             }
         }

@@ -70,7 +70,7 @@ public sealed class SettingsPage
             PageLayout.AddGroup(page, update);
         }
         cards.Add(Add(page, "general",
-            (PageLayout.NavigationRow("外观与桌面", model.Origin == "https://shared.example" ? "更多配色与自定义颜色，和网页同步" : "与网页共用白、黄、黑主题及按时间切换", "circle.lefthalf.filled", () => shell.Show(HoopPage.SharedSettings)), "外观 桌面 主题 白 黄 黑 跟随时间 背景 棕 自定义 配色")));
+            (PageLayout.NavigationRow("外观与桌面", model.Origin == SanAppearance.Origin ? "更多配色与自定义颜色，和网页同步" : "与网页共用白、黄、黑主题及按时间切换", "circle.lefthalf.filled", () => shell.Show(HoopPage.SharedSettings)), "外观 桌面 主题 白 黄 黑 跟随时间 背景 棕 自定义 配色")));
         cards.Add(Add(page, "general",
             (PageLayout.NavigationRow(model.Identity, "我的 Hoop 与账户", "person.crop.circle", () => shell.Show(HoopPage.SharedSettings)), "账户 身份 主人 Hoop 共享 设置"),
             (PageLayout.NavigationRow("更换 Hoop", model.Origin.Length == 0 ? "绑定你的 Hoop 地址" : model.Origin, "arrow.triangle.2.circlepath", shell.ChangeHoop), "账号 更换 Hoop 绑定 地址 连接 登录"),

@@ -33,7 +33,7 @@ public sealed record SanAppearancePreset(
 
     public static async Task<IReadOnlyList<SanAppearancePreset>> ReadAllAsync(HoopApi api)
     {
-        if (api.Origin != "https://app.example") throw new ArgumentException("这项配色只用于 san。");
+        if (api.Origin != SanAppearance.Origin) throw new ArgumentException("这项配色只用于 san。");
         IReadOnlyList<HoopFileEntry> entries;
         try { entries = await api.ListFilesAsync(Directory); }
         catch (HoopConnectionException error) when (error.Status == 404) { return Array.Empty<SanAppearancePreset>(); }
@@ -66,7 +66,7 @@ public sealed record SanAppearancePreset(
         IReadOnlyList<SanAppearancePreset> library,
         string? name = null)
     {
-        if (api.Origin != "https://app.example") throw new ArgumentException("这项配色只用于 san。");
+        if (api.Origin != SanAppearance.Origin) throw new ArgumentException("这项配色只用于 san。");
         value = value.Validate();
         if (value.Theme != "custom") return null;
         // Archiving an already saved colour pair returns the existing preset, so repeated calls
