@@ -376,7 +376,8 @@ public static class SharedPageProbe
                     id = request.Id,
                     ok = true,
                     eval = evalResult,
-                    dom,
+                    // A redacted request reports no page structure, only the screenshots.
+                    dom = request.RedactDOM ? null : dom,
                     png = report,
                     textFreeScreenshot = textFreePath is null ? null : Path.GetFileName(textFreePath)
                 }));

@@ -68,7 +68,7 @@ public sealed class HoopTradeSetup(HoopApi api)
         IProgress<string>? progress = null, CancellationToken cancellation = default)
     {
         options.Validate();
-        var owner = new HoopWorkspaceApi(hub);
+        var owner = new HoopWorkspaceApi(hub, "/api/trade");
         var api = new HoopTradeApi(hub);
         // The length check comes before anything is sent, so a bad password fails without any
         // write having reached the service.
@@ -119,17 +119,17 @@ public sealed class HoopTradeSetup(HoopApi api)
             await Run("保存基本资料", "PUT", new JsonObject { ["nickname"] = "Hoop", ["allowCelebration"] = true });
             // The exchange step runs only when a key or a secret was given; one without the other
             // fails in ExchangeKey.
-            if (key.Length + secret.Length > 0) await Run("保存交易所连接", "exchange", ExchangeKey(key, secret));
-            await Run("确认交易账户", "real-trading", new JsonObject { ["enable"] = options.Account == "real", ["model"] = "accountOnce", ["confirmation"] = options.Account });
+            if (key.Length + secret.Length > 0) await Run("保存交易所连接", "/exchange", ExchangeKey(key, secret));
+            await Run("确认交易账户", "/real-trading", new JsonObject { ["enable"] = options.Account == "real", ["model"] = "accountOnce", ["confirmation"] = options.Account });
             // Risk has already been validated to 1–5, so the default arm maps only 5 to "full".
-            await Run("设置交易风险", "risk", new JsonObject { ["preset"] = options.Risk switch { 1 => "conservative", 2 => "balanced", 3 => "active", 4 => "professional", _ => "full" } });
+            await Run("设置交易风险", "/risk", new JsonObject { ["preset"] = options.Risk switch { 1 => "conservative", 2 => "balanced", 3 => "active", 4 => "professional", _ => "full" } });
             step = "设置交易策略"; cancellation.ThrowIfCancellationRequested(); progress?.Report("设置交易策略");
             var snapshot = new JsonObject { ["strategies"] = new JsonArray(options.Strategies.Select(s => (JsonNode?)JsonValue.Create(s)).ToArray()) };
-            await Run("启用交易策略", "strategyPreferences", new JsonObject { ["version"] = 1, ["revision"] = 0, ["snapshot"] = snapshot });
+            await Run("启用交易策略", "/strategyPreferences", new JsonObject { ["version"] = 1, ["revision"] = 0, ["snapshot"] = snapshot });
             step = "保存试算与提醒"; cancellation.ThrowIfCancellationRequested(); progress?.Report("保存试算与提醒");
             var config = HoopJsonIO.Object(await api.ConfigAsync(cancellation));
             var current = HoopJson.Object(config, "config");
-            await Run("启用交易试算", "config", new JsonObject
+            await Run("启用交易试算", "/config", new JsonObject
             {
                 ["config"] = new JsonObject
                 {
