@@ -53,36 +53,26 @@ public sealed class LocalHost
     public static string? KnownHostId() => ReadInfo()?.HostId;
 
     /// <summary>The Hoop this computer's control was last known to serve, so the Hoop the user last chose can be corrected.</summary>
-    public static string? KnownHoop()
-    {
-        try
-        {
-            string path = Path.Combine(Home, "host-settings.json");
-            if (!File.Exists(path)) return null;
-            using JsonDocument value = JsonDocument.Parse(File.ReadAllBytes(path));
-            // Any shape other than an object with a string "hoop" yields null rather than an
-            // error.
-            return value.RootElement.ValueKind == JsonValueKind.Object
-                && value.RootElement.TryGetProperty("hoop", out JsonElement hoop)
-                && hoop.ValueKind == JsonValueKind.String
-                    ? hoop.GetString() : null;
-        }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { return null; }
-    }
+    public static string? KnownHoop() =>
+        HostSetting("hoop") is { ValueKind: JsonValueKind.String } hoop ? hoop.GetString() : null;
 
     /// <summary>Whether this computer's host asks before risky steps, as its settings last recorded; null when it has not said.</summary>
-    public static bool? KnownApprovals()
+    public static bool? KnownApprovals() =>
+        HostSetting("approvals") is { ValueKind: JsonValueKind.True or JsonValueKind.False } approvals ? approvals.GetBoolean() : null;
+
+    /// <summary>
+    /// One value from the host's settings file. Any shape other than an object holding the key
+    /// yields null rather than an error.
+    /// </summary>
+    static JsonElement? HostSetting(string name)
     {
         try
         {
             string path = Path.Combine(Home, "host-settings.json");
             if (!File.Exists(path)) return null;
             using JsonDocument value = JsonDocument.Parse(File.ReadAllBytes(path));
-            // Only a JSON true or false under "approvals" counts; any other shape yields null.
             return value.RootElement.ValueKind == JsonValueKind.Object
-                && value.RootElement.TryGetProperty("approvals", out JsonElement approvals)
-                && approvals.ValueKind is JsonValueKind.True or JsonValueKind.False
-                    ? approvals.GetBoolean() : null;
+                && value.RootElement.TryGetProperty(name, out JsonElement item) ? item.Clone() : null;
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { return null; }
     }
