@@ -122,9 +122,10 @@ public static class HoopCookieJar
     public static IReadOnlyList<HoopCookie> Accepted(
         IEnumerable<HoopCookie> cookies,
         IReadOnlyList<string> sessions,
-        IReadOnlyList<string> family)
+        IReadOnlyList<string> family,
+        DateTimeOffset? at = null)
     {
-        var now = DateTimeOffset.UtcNow;
+        var now = at ?? DateTimeOffset.UtcNow;
         var kept = cookies.Where(cookie => family.Contains(cookie.Name)
             && !(cookie.Expires is { } expires && expires <= now) && cookie.Value.Length > 0).ToList();
         return [.. kept.Where(cookie => sessions.Contains(cookie.Name)), .. kept.Where(cookie => !sessions.Contains(cookie.Name))];

@@ -81,21 +81,13 @@ public sealed class HoopLogin : IDisposable
         // A 429 is reported as busy before any cookies are read, so a rate-limited response never
         // counts as a sign-in even if it carries session cookies.
         if (status == 429) return HoopLoginOutcome.Busy;
-        var sessions = new List<HoopCookie>();
-        var memory = new List<HoopCookie>();
-        foreach (HoopCookie cookie in Parse(setCookies, url))
-        {
-            // Cookies outside this server's family, already expired, or with an empty value are
-            // dropped, so a cookie-clearing response cannot pass for a sign-in.
-            if (!CookieFamily.Contains(cookie.Name)) continue;
-            if (cookie.Expires is { } expires && expires <= now) continue;
-            if (cookie.Value.Length == 0) continue;
-            (SessionCookies.Contains(cookie.Name) ? sessions : memory).Add(cookie);
-        }
+        // Cookies outside this server's family, already expired, or with an empty value are
+        // dropped, so a cookie-clearing response cannot pass for a sign-in.
+        var kept = HoopCookieJar.Accepted(Parse(setCookies, url), SessionCookies, CookieFamily, now);
         // Any live session cookie means success regardless of status; session cookies come first,
         // then the other family cookies.
-        if (sessions.Count > 0) return new HoopLoginOutcome(
-            HoopLoginResult.Success, [.. sessions, .. memory]);
+        if (kept.Any(cookie => SessionCookies.Contains(cookie.Name))) return new HoopLoginOutcome(
+            HoopLoginResult.Success, kept);
         // A relative Location is resolved against the requested URL, so "/login/2fa" and an
         // absolute URL on the same origin give the same path.
         string? path = location is null
