@@ -70,7 +70,7 @@ public sealed class ConnectRuntime(string folder, IConnectHost host, Func<bool> 
         var outcome = machine.Connect(node);
         var phase = outcome == ConnectOutcome.Connected ? "connected"
             : machine.Phase == ConnectPhase.RecoveryFailed ? "recovery-failed" : "failed";
-        var events = machine.Trace.Select(step => Events.GetValueOrDefault(step.Name)).OfType<string>().ToList();
+        var events = JournalEvents(machine).ToList();
         if (outcome == ConnectOutcome.GuardNotReady) events.Add("guard_lost");
         Record(events, machine.Attempt, phase);
         return Save(new()
@@ -99,7 +99,7 @@ public sealed class ConnectRuntime(string folder, IConnectHost host, Func<bool> 
         var machine = new ConnectStateMachine(host, policy);
         var restored = machine.Restore(LastAttempt());
         var phase = restored ? "disconnected" : "recovery-failed";
-        Record(["stopping", .. machine.Trace.Select(step => Events.GetValueOrDefault(step.Name)).OfType<string>()], machine.Attempt, phase);
+        Record(["stopping", .. JournalEvents(machine)], machine.Attempt, phase);
         return Save(new() { Ok = restored, Phase = phase, Detail = restored ? null : RecoveryFailed });
     }
 
@@ -116,6 +116,10 @@ public sealed class ConnectRuntime(string folder, IConnectHost host, Func<bool> 
             Verification = new(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1_000d, health.DirectFetches, health.ProxyFetch && health.SystemResolver)
         });
     }
+
+    /// <summary>The journal events of the steps the state machine traced, in order.</summary>
+    private static IEnumerable<string> JournalEvents(ConnectStateMachine machine) =>
+        machine.Trace.Select(step => Events.GetValueOrDefault(step.Name)).OfType<string>();
 
     private ConnectionStatus Saved() =>
         (File.Exists(StatusPath) ? ConnectionStatus.FromJson(File.ReadAllText(StatusPath)) : null) ?? new() { Ok = true, Phase = "idle" };
