@@ -229,9 +229,9 @@ public static class SharedPageProbe
                     clientDevice = SharedClientDevice.Parse(JsonSerializer.SerializeToUtf8Bytes(new
                     {
                         hostId = fixtureDevice.HostId,
-                        capabilities = new
+                        remote = new
                         {
-                            controlEnabled = fixtureDevice.ControlEnabled
+                            enabled = fixtureDevice.ControlEnabled
                         }
                     }));
                 }

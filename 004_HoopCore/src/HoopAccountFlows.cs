@@ -116,7 +116,7 @@ public sealed class HoopTradeSetup(HoopApi api)
                     throw HoopConnectionException.Incompatible(0);
                 completed.Add("配置交易事件");
             }
-            await Run("保存基本资料", "PUT", new JsonObject { ["nickname"] = "Hoop", ["allowCelebration"] = true });
+            await Run("保存基本资料", "/profile", new JsonObject { ["nickname"] = "Hoop", ["allowCelebration"] = true });
             // The exchange step runs only when a key or a secret was given; one without the other
             // fails in ExchangeKey.
             if (key.Length + secret.Length > 0) await Run("保存交易所连接", "/exchange", ExchangeKey(key, secret));
