@@ -163,6 +163,7 @@ public sealed partial class HoopRemoteModel
         LocalTerminal = new LocalTerminal();
         Host = new LocalHost(LocalTerminal);
         LocalFolder = HoopSettings.Text("terminal-folder") ?? string.Empty;
+        Notice = string.Empty;
     }
 
     public Task MaintainLocalHostAsync(bool authenticated)

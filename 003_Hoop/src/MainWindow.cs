@@ -79,24 +79,34 @@ public partial class MainWindow : Window,IHoopShell
         if(!preview)
         {
             HoopAppearance.FollowSystem();
-            Loaded+=async delegate
-            {
-                hostRefresh.Start();
-                installedUpdateRefresh.Start();
-                // A web restore needs the local config to have loaded without error and to hold a
-                // parseable address. Otherwise the normal model startup runs.
-                if(webPreferred&&Model.Local.LoadError is null&&HoopAddress.TryParse(Model.Local.Address??"",out var saved)&&saved is not null)
-                {
-                    // Restore from a durable, non-secret local address hint.
-                    await Model.Cookies.RefreshAsync();restoringLogin=false;StartupOverlay.Visibility=Visibility.Collapsed;
-                    OpenWebWorkspace(saved);return;
-                }
-                // finally clears the overlay even when StartModelAsync throws, so startup never
-                // stays stuck on the progress screen.
-                try{await StartModelAsync();}finally{CompleteStartup();}ScheduleRefresh();OpenPendingNetworkImport();
-            };
+            // A background start has already run the startup; the first showing only picks up a
+            // parked import.
+            Loaded+=async delegate{if(started)OpenPendingNetworkImport();else await StartAsync();};
             Activated+=delegate{ScheduleRefresh();};Deactivated+=delegate{ScheduleRefresh();};StateChanged+=delegate{ScheduleRefresh();};
         }
+    }
+    bool started;
+    /// <summary>
+    /// A background start: the icon in the tray (or the window, when the tray refused it), and the
+    /// startup the first Loaded would run.
+    /// </summary>
+    internal async void StartInBackground(){MinimizeToTray();if(ShowInTaskbar)RestoreFromTray();await StartAsync();}
+    async Task StartAsync()
+    {
+        started=true;
+        hostRefresh.Start();
+        installedUpdateRefresh.Start();
+        // A web restore needs the local config to have loaded without error and to hold a
+        // parseable address. Otherwise the normal model startup runs.
+        if(webPreferred&&Model.Local.LoadError is null&&HoopAddress.TryParse(Model.Local.Address??"",out var saved)&&saved is not null)
+        {
+            // Restore from a durable, non-secret local address hint.
+            await Model.Cookies.RefreshAsync();restoringLogin=false;StartupOverlay.Visibility=Visibility.Collapsed;
+            OpenWebWorkspace(saved);return;
+        }
+        // finally clears the overlay even when StartModelAsync throws, so startup never
+        // stays stuck on the progress screen.
+        try{await StartModelAsync();}finally{CompleteStartup();}ScheduleRefresh();OpenPendingNetworkImport();
     }
     public HoopRemoteModel Model{get;}
     public void OpenDesktop(string host=null)=>Notify("远程桌面共享页面尚未提供；没有启用本机原生远程桌面入口。");

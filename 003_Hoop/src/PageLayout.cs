@@ -175,7 +175,7 @@ public static class PageLayout
             Template = Bare(), Content = content, Cursor = Cursors.Hand
         };
         button.Click += (_, _) => invoke();
-        AutomationProperties.SetName(button, name);
+        if (name is { Length: > 0 }) AutomationProperties.SetName(button, name);
         return button;
     }
 

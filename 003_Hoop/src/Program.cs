@@ -157,11 +157,12 @@ public static class Program
             }
         }
 
-        // In the background the app keeps running with no window until shut down explicitly;
-        // otherwise closing the main window ends it.
+        // In the background the app keeps running in the tray with no window until shut down
+        // explicitly (the tray's exit); otherwise closing the main window ends it.
         if (Has(arguments, "--background"))
         {
             app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            app.Startup += (_, _) => window.StartInBackground();
         }
         else
         {
