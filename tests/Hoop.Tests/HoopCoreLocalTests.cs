@@ -388,3 +388,16 @@ public class HoopConversationDesignTests
         Assert.Equal(["运行命令", "读取文件", "搜索网页", "用了工具", "执行操作", "mcp_fetch"],
             new[] { "bash", "read_file", "web_search", "tool", "any", "mcp_fetch" }.Select(HoopConversationDesign.Step));
 }
+
+public class SharedClientDeviceTests
+{
+    [Fact]
+    public void ControlIsOnOnlyForLiteralRemoteEnabledAndAValidHostId()
+    {
+        static SharedClientDeviceInfo Parse(string json) => SharedClientDevice.Parse(Encoding.UTF8.GetBytes(json));
+        Assert.Equal(new SharedClientDeviceInfo("windows", "pc-1.a", true), Parse("""{"hostId":"pc-1.a","remote":{"enabled":true}}"""));
+        Assert.False(Parse("""{"hostId":"pc","remote":{"enabled":"true"}}""").ControlEnabled);
+        var unknown = new SharedClientDeviceInfo("windows", null, false);
+        Assert.All(new[] { """{"hostId":"p c","remote":{"enabled":true}}""", """{"remote":{"enabled":true}}""", "{bad" }, json => Assert.Equal(unknown, Parse(json)));
+    }
+}
