@@ -20,6 +20,10 @@ internal sealed class Responder(Func<HttpRequestMessage, HttpResponseMessage> re
         return respond(request);
     }
 
+    /// <summary>Every call seen, as (method, path and query, body).</summary>
+    public List<(string, string, string?)> Calls() =>
+        [.. Seen.Select(seen => (seen.Request.Method.Method, seen.Request.RequestUri!.PathAndQuery, seen.Body))];
+
     public static HttpResponseMessage Reply(int status, string body = "", string type = "application/json") =>
         new((HttpStatusCode)status) { Content = new StringContent(body, Encoding.UTF8, type) };
 }

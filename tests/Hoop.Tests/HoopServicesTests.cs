@@ -8,9 +8,6 @@ public class HoopTradeTests
     private static readonly HoopAddress Address = HoopAddress.Parse("name.portal.example");
     private const string Password = "correct horse battery";
 
-    private static IEnumerable<(string, string, string?)> Sent(Responder responder) =>
-        responder.Seen.Select(seen => (seen.Request.Method.Method, seen.Request.RequestUri!.PathAndQuery, seen.Body));
-
     [Fact]
     public async Task ReadsCarryTheAccountAndRejectFailedReplies()
     {
@@ -57,7 +54,7 @@ public class HoopTradeTests
         var completed = await new HoopTradeSetup(api).RunAsync(options, Password, " k ", " s ");
 
         Assert.Equal(["保存基本资料", "保存交易所连接", "确认交易账户", "设置交易风险", "启用交易策略", "启用交易试算"], completed);
-        var sent = Sent(responder).ToList();
+        var sent = responder.Calls();
         Assert.Equal([("POST", "/api/trade/profile"), ("POST", "/api/trade/exchange"), ("POST", "/api/trade/real-trading"), ("POST", "/api/trade/risk"),
             ("POST", "/api/trade/strategyPreferences"), ("GET", "/api/trade/config"), ("POST", "/api/trade/config")], sent.Select(s => (s.Item1, s.Item2)));
         Assert.All(sent.Where(s => s.Item1 == "POST"), s => Assert.Equal(Password, Json.Parse(s.Item3!).GetProperty("password").GetString()));
@@ -117,7 +114,7 @@ public class HoopTalkTests
             ("POST", "/api/hoop/send", $$"""{"to":"{{Peer}}","text":"hi","files":[]}"""),
             ("POST", "/api/hoop/money/send", $$"""{"to":"{{Peer}}","amount":"5.5"}"""),
             ("POST", "/api/hoop/shares", "{}"),
-        ], responder.Seen.Select(seen => (seen.Request.Method.Method, seen.Request.RequestUri!.PathAndQuery, seen.Body)));
+        ], responder.Calls());
     }
 
     [Fact]
@@ -168,7 +165,7 @@ public class HoopPreviewTests
             ("POST", "/api/preview/v1/pages/p-1/share", null),
             ("POST", "/api/preview/v1/pages/p-1/revoke", null),
             ("DELETE", "/api/preview/v1/pages/p-1", null),
-        ], responder.Seen.Select(seen => (seen.Request.Method.Method, seen.Request.RequestUri!.PathAndQuery, seen.Body)));
+        ], responder.Calls());
     }
 
     [Fact]
@@ -232,7 +229,7 @@ public class HoopDesktopTests
         Assert.Equal([
             ("POST", "/api/mind/hosts/pc1/desktop", """{"x":-960,"y":540,"action":"click","displayId":"d2"}"""),
             ("POST", "/api/mind/hosts/pc1/desktop", """{"action":"capture"}"""),
-        ], responder.Seen.Select(seen => (seen.Request.Method.Method, seen.Request.RequestUri!.PathAndQuery, seen.Body)));
+        ], responder.Calls());
     }
 
     [Fact]

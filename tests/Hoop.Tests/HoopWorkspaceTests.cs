@@ -10,10 +10,6 @@ file static class Wire
 
     public static JsonObject Object(string json) => JsonNode.Parse(json)!.AsObject();
 
-    /// <summary>Every call the responder saw, as (method, path and query, body).</summary>
-    public static List<(string, string, string?)> Calls(this Responder responder) =>
-        [.. responder.Seen.Select(seen => (seen.Request.Method.Method, seen.Request.RequestUri!.PathAndQuery, seen.Body))];
-
     /// <summary>Answers each call with the next reply in order.</summary>
     public static Responder Replies(params string[] replies)
     {
