@@ -356,7 +356,12 @@ internal sealed class SmallUri
                 bytes.Add(Convert.ToByte(value.Substring(index + 1, 2), 16));
                 index += 2;
             }
-            else bytes.AddRange(Encoding.UTF8.GetBytes(ch.ToString()));
+            else
+            {
+                var length = char.IsSurrogatePair(value, index) ? 2 : 1;
+                bytes.AddRange(Encoding.UTF8.GetBytes(value.Substring(index, length)));
+                index += length - 1;
+            }
         }
         return Encoding.UTF8.GetString(bytes.ToArray());
     }

@@ -102,9 +102,16 @@ static class Program
         finally
         {
             // Runs on every exit from the try, including the early Fail returns, so unpacked files
-            // never outlive the installer.
-            if (Directory.Exists(folder))
-                Directory.Delete(folder, recursive: true);
+            // do not outlive the installer. A file still in use stays behind in the temporary
+            // folder and the exit code is kept.
+            try
+            {
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, recursive: true);
+            }
+            catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)
+            {
+            }
         }
     }
 
