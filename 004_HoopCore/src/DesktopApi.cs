@@ -153,12 +153,8 @@ public sealed class HoopDesktopApi(HoopWorkspaceApi api, string host)
             // A reply without a desktop object is treated as an incompatible server.
             throw HoopConnectionException.Incompatible(0);
         }
-        // The checks run in this order so the user sees the most specific cause first: failure,
-        // then unsupported, then remote off, then permissions.
-        if (HoopJsonFalse(desktop, "ok") || desktop["error"] is not null)
-        {
-            throw new InvalidOperationException("设备没有确认这次桌面操作，请核对画面后重试。");
-        }
+        // The checks run in this order so the user sees the most specific cause first:
+        // unsupported, then remote off, then permissions, then any other failure.
         if (HoopJsonFalse(desktop, "supported"))
         {
             throw new InvalidOperationException("此设备尚未提供桌面控制。");
@@ -176,6 +172,10 @@ public sealed class HoopDesktopApi(HoopWorkspaceApi api, string host)
                     HoopJsonFalse(permissions, key))))
         {
             throw new InvalidOperationException("设备尚未允许屏幕捕获或控制，请在该设备中管理权限。");
+        }
+        if (HoopJsonFalse(desktop, "ok") || desktop["error"] is not null)
+        {
+            throw new InvalidOperationException("设备没有确认这次桌面操作，请核对画面后重试。");
         }
         return desktop;
     }

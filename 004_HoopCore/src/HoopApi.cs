@@ -350,19 +350,25 @@ public sealed class HoopApi : IHoopFiles, IDisposable
         using var response = await SendAsync(request,
             HttpCompletionOption.ResponseHeadersRead, deadline.Token, cancellation).ConfigureAwait(false);
         Validate(response);
-        await using var source = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
-        using var reader = new StreamReader(source, Encoding.UTF8);
         // One character more than the 200,000 kept lets the loop tell a file of exactly 200,000
         // characters from a longer one without reading further. Only in the longer case is the
         // truncation note appended.
         var buffer = new char[200_001];
         var count = 0;
-        while (count < buffer.Length)
+        try
         {
-            var read = await reader.ReadAsync(buffer.AsMemory(count), deadline.Token).ConfigureAwait(false);
-            if (read == 0) break;
-            count += read;
+            await using var source = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
+            using var reader = new StreamReader(source, Encoding.UTF8);
+            while (count < buffer.Length)
+            {
+                var read = await reader.ReadAsync(buffer.AsMemory(count), deadline.Token).ConfigureAwait(false);
+                if (read == 0) break;
+                count += read;
+            }
         }
+        // As in DataAsync, only the deadline's expiry is reported as Offline.
+        catch (OperationCanceledException) when (!cancellation.IsCancellationRequested)
+        { throw HoopConnectionException.Offline(); }
         return new string(buffer, 0, Math.Min(count, 200_000))
             + (count > 200_000 ? "\n…（预览截断，请下载完整文件）" : "");
     }

@@ -97,6 +97,8 @@ public static class HoopCookieJar
             // A cookie expiring exactly at now is treated as expired; one with no expiry always
             // passes.
             if (cookie.Expires.HasValue && cookie.Expires <= now) continue;
+            // A secure-only cookie goes over HTTPS alone.
+            if (cookie.Secure && url.Scheme != Uri.UriSchemeHttps) continue;
             var cookiePath = string.IsNullOrEmpty(cookie.Path) ? "/" : cookie.Path;
             // Plain ordinal prefix test: path "/a" also admits "/ab".
             if (!path.StartsWith(cookiePath, StringComparison.Ordinal)) continue;

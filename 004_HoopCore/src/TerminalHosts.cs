@@ -467,10 +467,10 @@ public sealed class TerminalHostClient : IAsyncDisposable
                 string? waiter;
                 lock (waiting)
                 {
-                    // A reply whose id is still waiting wins. Otherwise the positional key is
-                    // used, which also catches a reply whose "req" entry has already been removed,
-                    // or a host that answers without an id.
-                    waiter = HoopJson.Text(message, "req") is { } req && waiting.ContainsKey("req:" + req)
+                    // A reply with an id answers only the request with that id, so the late reply
+                    // of a request that gave up finds nothing. The positional key serves a host
+                    // that answers without an id.
+                    waiter = HoopJson.Text(message, "req") is { } req
                         ? "req:" + req
                         : ReplyKey(message);
                 }

@@ -332,7 +332,13 @@ public static class TerminalRunFold
                 return Question(current, questionId, value);
             case "owner-question.resolved" or "owner-answer"
                 when HoopJson.Text(value, "itemId") is { } answered:
-                return Answered(current, answered, HoopJson.Text(value, "text") ?? HoopJson.Text(value, "answer") ?? "已回答") with { Phase = Busy(current.Phase, TerminalRunPhase.Thinking) };
+                {
+                    var replied = Answered(current, answered, HoopJson.Text(value, "text") ?? HoopJson.Text(value, "answer") ?? "已回答");
+                    // The last open question ends a wait for an answer; an open approval takes over.
+                    if (replied.Phase == TerminalRunPhase.WaitingAnswer && !replied.OpenQuestions.Any())
+                        return replied with { Phase = replied.OpenApprovals.Any() ? TerminalRunPhase.WaitingApproval : TerminalRunPhase.Thinking };
+                    return replied with { Phase = Busy(replied.Phase, TerminalRunPhase.Thinking) };
+                }
             case "prompt.received" when HoopJson.Text(value, "id") is { } received:
                 return PromptReceived(current, received, HoopJson.Text(value, "state"));
             case "prompt.delivered" when HoopJson.Text(value, "id") is { } promptId:
@@ -482,7 +488,10 @@ public static class TerminalRunFold
             case "pending":
                 return Ask(current, id, item);
             case "approved":
-                return Resolve(current, id, "allow") with { Phase = Busy(current.Phase, TerminalRunPhase.Running) };
+                {
+                    var resolved = Resolve(current, id, "allow");
+                    return resolved with { Phase = Busy(resolved.Phase, TerminalRunPhase.Running) };
+                }
             case "denied":
                 return Resolve(current, id, "deny");
             case "running" or "":

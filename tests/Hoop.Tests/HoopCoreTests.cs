@@ -133,9 +133,12 @@ public class HoopLoginTests
             new("d", "4", "name.portal.example", "/apix"),
             new("e", "5", "name.portal.example", Expires: now),
             new("f", "6", "name.portal.example", "", now.AddSeconds(1)),
+            new("g", "7", "name.portal.example", Secure: true),
         ];
-        Assert.Equal([("a", "1"), ("c", "3"), ("f", "6")],
+        Assert.Equal([("a", "1"), ("c", "3"), ("f", "6"), ("g", "7")],
             HoopCookieJar.Eligible(cookies, new Uri("https://name.portal.example/api/x"), now));
+        Assert.Equal([("a", "1"), ("c", "3"), ("f", "6")],
+            HoopCookieJar.Eligible(cookies, new Uri("http://name.portal.example/api/x"), now));
     }
 }
 
@@ -184,6 +187,14 @@ public class MarkdownTests
         Assert.Equal(["名称", "n"], table.Header.Cells);
         Assert.Equal(["x", ""], table.Rows[1].Cells);
         Assert.Equal("名称  n\n苹果  12\nx", block.PlainText);
+        Assert.Equal("\na  b", Assert.Single(HoopMarkdown.Body("|  |  |\n|---|---|\n| a | b |").Blocks).PlainText);
+    }
+
+    [Fact]
+    public void CodeSpanKeepsATrailingBackslash()
+    {
+        var code = Assert.Single(HoopMarkdown.Body(@"打开 `C:\temp\` 文件夹").AllRuns, run => run.FontKind == HoopFontKind.Mono);
+        Assert.Equal(@"C:\temp\", code.Text);
     }
 
     [Theory]
@@ -269,6 +280,19 @@ public class TerminalRunFoldTests
     }
 
     [Fact]
+    public void AnApprovedToolOrAnAnsweredQuestionEndsTheWait()
+    {
+        var approved = Fold(TerminalRun.Empty with { PendingMeansDecision = true },
+            """{"type":"item","item":{"kind":"tool_call","id":"t1","tool":"bash","state":"pending"}}""",
+            """{"type":"item","item":{"kind":"tool_call","id":"t1","tool":"bash","state":"approved"}}""");
+        Assert.Equal((TerminalRunPhase.Running, 0), (approved.Phase, approved.OpenApprovals.Count()));
+        var answered = Fold(TerminalRun.Empty,
+            """{"type":"owner-question.required","itemId":"q1","question":"which?"}""",
+            """{"type":"owner-question.resolved","itemId":"q1","text":"a"}""");
+        Assert.Equal((TerminalRunPhase.Thinking, 0), (answered.Phase, answered.OpenQuestions.Count()));
+    }
+
+    [Fact]
     public void ExitStopAndDisconnectSettleTheRun()
     {
         var working = Fold(TerminalRun.Empty with { PendingMeansDecision = true },
@@ -325,6 +349,39 @@ public class TerminalRunFoldTests
         Assert.Equal(TerminalRunPhase.Failed, Remote(run, """{"state":"failed","done":true}""").Phase);
         Assert.Equal(TerminalRunPhase.Done, Remote(run with { Phase = TerminalRunPhase.Done }, """{"done":{}}""").Phase);
         Assert.Equal(TerminalRunPhase.Failed, Remote(run, """{"snap":{"events":[],"busy":true,"meta":{"state":"exited"}}}""").Phase);
+    }
+}
+
+public class TerminalHostClientTests
+{
+    [Fact]
+    public async Task TheLateReplyOfACancelledRequestDoesNotAnswerTheNextOne()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "hoop-host-" + Guid.NewGuid().ToString("n")[..8]);
+        using var listener = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.Unix,
+            System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.IP);
+        listener.Bind(new System.Net.Sockets.UnixDomainSocketEndPoint(path));
+        listener.Listen();
+        var opening = TerminalHostClient.OpenAsync(path);
+        await using var host = new System.Net.Sockets.NetworkStream(await listener.AcceptAsync(), ownsSocket: true);
+        using var reader = new StreamReader(host);
+        using var writer = new StreamWriter(host) { AutoFlush = true };
+        await writer.WriteLineAsync("""{"type":"hello","hostId":"h1"}""");
+        await using var client = await TerminalHostClient.ConnectAsync(await opening, "t", "tests", _ => { }, _ => { });
+        await reader.ReadLineAsync();
+        async Task<string> Req() => Json.Parse((await reader.ReadLineAsync())!).GetProperty("req").GetString()!;
+
+        using var giveUp = new CancellationTokenSource();
+        var first = client.SessionsAsync(giveUp.Token);
+        var firstReq = await Req();
+        giveUp.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+        var second = client.SessionsAsync();
+        var secondReq = await Req();
+        await writer.WriteLineAsync($$"""{"type":"sessions","req":"{{firstReq}}","sessions":[{"id":"old"}]}""");
+        await writer.WriteLineAsync($$"""{"type":"sessions","req":"{{secondReq}}","sessions":[{"id":"new"}]}""");
+        Assert.Equal("new", Assert.Single(await second).Id);
+        File.Delete(path);
     }
 }
 

@@ -248,8 +248,8 @@ public class HoopDesktopTests
         Assert.Equal(HoopConnectionErrorKind.Incompatible, (await Assert.ThrowsAsync<HoopConnectionException>(() => desktop.CallAsync("status"))).Kind);
         foreach (var (answer, cause) in new[]
         {
-            ("""{"ok":false,"supported":false}""", "没有确认"), ("""{"supported":false,"remoteEnabled":false}""", "尚未提供"),
-            ("""{"remoteEnabled":false,"screenCapture":false}""", "开关已关闭"), ("""{"permissions":{"accessibility":false}}""", "管理权限"),
+            ("""{"ok":false,"supported":false,"remoteEnabled":false}""", "尚未提供"), ("""{"ok":false,"remoteEnabled":false,"screenCapture":false}""", "开关已关闭"),
+            ("""{"ok":false,"permissions":{"accessibility":false}}""", "管理权限"), ("""{"error":"busy"}""", "没有确认"),
         })
         {
             reply = $$"""{"desktop":{{answer}}}""";

@@ -146,9 +146,11 @@ public sealed class HoopTable
         get
         {
             var b = new StringBuilder();
+            var first = true;
             foreach (var row in AllRows)
             {
-                if (b.Length > 0) b.Append('\n');
+                if (!first) b.Append('\n');
+                first = false;
                 b.Append(row.Text);
             }
             return b.ToString();

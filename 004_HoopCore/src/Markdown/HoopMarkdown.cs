@@ -666,8 +666,8 @@ public static class HoopMarkdown
             while (index < source.Length)
             {
                 // Escaped characters are skipped, so an escaped closing marker never ends the
-                // span.
-                if (source[index] == '\\' && index + 1 < source.Length) { index += 2; continue; }
+                // span. Inside a code span a backslash is literal.
+                if (opening[0] != '`' && source[index] == '\\' && index + 1 < source.Length) { index += 2; continue; }
                 var closes = true;
                 for (var cursor = 0; cursor < opening.Length; cursor++)
                     if (index + cursor >= source.Length || source[index + cursor] != opening[cursor]) { closes = false; break; }
