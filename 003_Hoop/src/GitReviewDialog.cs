@@ -79,7 +79,7 @@ internal static partial class GitReviewDialog
                 }
                 if (stamp == generation) diff.Text = body;
             }
-            catch (Exception error) when (error is IOException or InvalidOperationException or System.ComponentModel.Win32Exception)
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException or System.ComponentModel.Win32Exception)
             { if (stamp == generation) diff.Text = error.Message; }
         };
         // Reads the project's changes into the list. A reload also ends any diff still being

@@ -150,11 +150,11 @@ public static class HoopAppearance
 
     /// <summary>
     /// Identifies the look for callers that key on it. A palette look is keyed by the site
-    /// appearance text or the resolved shared theme, a native look by light/dark. The hour enters
+    /// appearance text or the resolved web preference, a native look by light/dark. The hour enters
     /// only through the resolved theme.
     /// </summary>
     public static string Key => Theme + "|" + (Palette is not null
-        ? ActiveSanAppearance?.ToString() ?? HoopWebTheme.Resolve(sharedTheme, DateTime.Now.Hour)
+        ? ActiveSanAppearance?.ToString() ?? HoopWebTheme.Resolve(WebPreference, DateTime.Now.Hour)
         : (Dark ? "dark" : "light"));
 
     /// <summary>The theme accent, or the palette's owner colour when a web palette is active.</summary>

@@ -56,7 +56,11 @@ public static class HoopImageCodec
             string page;
             using (StreamReader reader = new(Application.GetResourceStream(new Uri("Assets/image-codec.html", UriKind.Relative))!.Stream))
                 page = reader.ReadToEnd();
+            // The script below needs the loaded page, so the navigation is awaited first.
+            TaskCompletionSource loaded = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            web.NavigationCompleted += (_, _) => loaded.TrySetResult();
             web.NavigateToString(page);
+            await loaded.Task;
             string json = System.Text.Json.JsonSerializer.Serialize(new { target, quality = 96 });
             // The options are serialized twice, so the script gets one JSON string literal rather
             // than an object literal inserted into code. If the page has no HOOP_CONVERT, nothing

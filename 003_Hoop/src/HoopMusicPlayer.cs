@@ -129,11 +129,11 @@ public sealed class HoopMusicPlayer : IDisposable
             if (!token.IsCancellationRequested) { State = "音乐未能载入：" + error.Message; requested = false; Raise(); }
         }
     }
-    public void Pause() { if (!opened) return; requested = false; Playing = false; player.Pause(); State = "已暂停"; Raise(); }
+    public void Pause() { requested = false; if (!opened) return; Playing = false; player.Pause(); State = "已暂停"; Raise(); }
     /// <summary>
     /// observed is reset so Tick sets Playing only after the position moves past this point.
     /// </summary>
-    public void Resume() { if (!opened) return; requested = true; observed = Position; player.Play(); State = "等待播放回执…"; Raise(); }
+    public void Resume() { requested = true; if (!opened) return; observed = Position; player.Play(); State = "等待播放回执…"; Raise(); }
     public void Seek(double seconds) { if (!opened) return; player.Position = TimeSpan.FromSeconds(HoopCore.HoopMusic.Position(seconds, Duration)); observed = Position; Raise(); }
     public async Task StepAsync(int direction)
     {
@@ -253,7 +253,9 @@ public sealed class HoopMusicPlayer : IDisposable
         Raise();
     }
     /// <summary>
-    /// NaN, infinity and negative values show as 0:00; 75.4 seconds shows as 1:15.
+    /// NaN, infinity and negative values show as 0:00; 75.4 seconds shows as 1:15 and 3725 as
+    /// 1:02:05.
     /// </summary>
-    internal static string TimeText(double value) => TimeSpan.FromSeconds(Math.Max(0, double.IsFinite(value) ? value : 0)).ToString(@"m\:ss");
+    internal static string TimeText(double value) => TimeSpan.FromSeconds(Math.Max(0, double.IsFinite(value) ? value : 0)) is var time && time.TotalHours >= 1
+        ? $@"{(int)time.TotalHours}:{time:mm\:ss}" : time.ToString(@"m\:ss");
 }

@@ -43,6 +43,9 @@ public sealed class HoopStatusMark
         // With an empty detail, only the phase label is shown, without a trailing separator.
         label.Text = detail.Length == 0 ? text : text + " · " + detail;
         AutomationProperties.SetName(Element, label.Text);
+        // The live setting alone announces nothing; the change must be raised as an event.
+        System.Windows.Automation.Peers.UIElementAutomationPeer.CreatePeerForElement(label)
+            ?.RaiseAutomationEvent(System.Windows.Automation.Peers.AutomationEvents.LiveRegionChanged);
         Color color = phase switch
         {
             HoopCore.TerminalRunPhase.Failed => HoopAppearance.Failure,

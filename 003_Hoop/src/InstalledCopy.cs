@@ -196,6 +196,8 @@ public static class Installer {
         // Launching is on by default; only an exact "--no-launch" argument turns it off.
         var launch = !arguments.Contains("--no-launch");
         var self = Path.TrimEndingDirectorySeparator(Path.GetFullPath(AppContext.BaseDirectory));
+        // Launched through `current`, this copy is the version folder that the link points at.
+        self = Path.TrimEndingDirectorySeparator(new DirectoryInfo(self).ResolveLinkTarget(true)?.FullName ?? self);
         var target = Path.Combine(InstalledCopy.VersionsFolder, version);
         // Re-running the installed copy's own installer changes nothing and returns 0.
         if (string.Equals(self, Path.TrimEndingDirectorySeparator(Path.GetFullPath(target)),
@@ -566,11 +568,12 @@ public static class Uninstaller {
         // The program folder is removed by a child process after a short delay,
         // so this process can exit first.
         Quiet("schtasks.exe", "/Delete /TN \"io.selvidex.connect.autoconnect\" /F");
+        // The message is shown before the removal starts, so its delay is not spent while it is open.
+        if (!quiet)
+            Tell("Hoop 已卸载", "你的草稿和设置保留在 " + HoopSettings.Folder + "，重新安装后会继续使用。");
         // The two-second timeout lets this process exit and release its files before rmdir runs.
         // Only the program folder is removed; HoopSettings.Folder is kept.
         Quiet("cmd.exe", $"/c timeout /t 2 /nobreak >nul & rmdir /s /q \"{InstalledCopy.ProgramsFolder}\"");
-        if (!quiet)
-            Tell("Hoop 已卸载", "你的草稿和设置保留在 " + HoopSettings.Folder + "，重新安装后会继续使用。");
         return 0;
     }
 

@@ -66,7 +66,7 @@ public sealed class LocalTerminal {
 			await api.DownloadAsync(folder + artifact.File, candidate);
 			// The downloaded file is never run unless it matches the digest the manifest
 			// publishes.
-			if (!HoopRelease.Matches(candidate, artifact)) { Set(Phase.Missing, "下载的 Hoop for Terminal 与你的 Hoop 公布的校验值不一致，没有安装。"); return false; }
+			if (!HoopRelease.Matches(candidate, artifact)) { Set(File.Exists(Executable) ? Phase.Ready : Phase.Missing, "下载的 Hoop for Terminal 与你的 Hoop 公布的校验值不一致，没有安装。"); return false; }
 			Set(Phase.Working, "正在安装 Hoop for Terminal " + release.Version + "…");
 			var arguments = new System.Collections.Generic.List<string> { "_install-native", candidate, localManifest };
 			// The hoop name and origin are passed only for addresses that HoopName recognises.
@@ -74,7 +74,7 @@ public sealed class LocalTerminal {
 			var installed = await RunAsync(candidate, arguments, TimeSpan.FromMinutes(3));
 			// A zero exit code is not enough; the executable must also exist where Executable
 			// looks for it.
-			if (installed.Code != 0 || !File.Exists(Executable)) { Set(Phase.Missing, "Hoop for Terminal 没有装好：" + FirstLine(installed.Stderr, "安装程序没有说明原因。")); return false; }
+			if (installed.Code != 0 || !File.Exists(Executable)) { Set(File.Exists(Executable) ? Phase.Ready : Phase.Missing, "Hoop for Terminal 没有装好：" + FirstLine(installed.Stderr, "安装程序没有说明原因。")); return false; }
 			Version = release.Version;
 			// Installing is not trust. The user still confirms this device on Hoop.
 			Set(Phase.NotConnected, "已安装 " + release.Version + "，还需要在你的 Hoop 上确认这台电脑。");
@@ -129,15 +129,18 @@ public sealed class LocalTerminal {
 
 	public async Task<bool> UpdateAsync() {
 		if (State == Phase.Working) return false;
+		// An update changes neither the install nor this computer's confirmation, so every outcome
+		// returns to the state it started from.
+		var previous = State;
 		Set(Phase.Working, "正在从公开更新渠道更新这台电脑的控制程序…");
 		try {
 			var updated = await RunAsync(Executable, ["update"], TimeSpan.FromMinutes(3));
 			// Some failures write only to stdout, so stdout is used when stderr is empty.
-			if (updated.Code != 0) { Set(Phase.Ready, "Hoop for Terminal 更新没有完成：" + FirstLine(updated.Stderr.Length > 0 ? updated.Stderr : updated.Stdout, "请稍后重试。")); return false; }
-			Set(Phase.Ready, "已更新，正在确认 Hoop for Terminal…");
+			if (updated.Code != 0) { Set(previous, "Hoop for Terminal 更新没有完成：" + FirstLine(updated.Stderr.Length > 0 ? updated.Stderr : updated.Stdout, "请稍后重试。")); return false; }
+			Set(previous, "已更新，正在确认 Hoop for Terminal…");
 			await RefreshAsync();
 			return true;
-		} catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.InvalidOperationException) { Set(Phase.Ready, "Hoop for Terminal 更新没有完成：" + ex.Message); return false; }
+		} catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.InvalidOperationException) { Set(previous, "Hoop for Terminal 更新没有完成：" + ex.Message); return false; }
 	}
 
 	public void MarkNotConnected() { if (State != Phase.Working) Set(Phase.NotConnected, "这台电脑还没有在你的 Hoop 上确认。"); }
@@ -181,6 +184,9 @@ public sealed class LocalTerminal {
 				// Kills the whole process tree, so children the helper started do not outlive the
 				// timeout.
 				try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+				// The readers end with the killed process; awaiting them keeps the output whole and
+				// the process undisposed while they run.
+				await Task.WhenAll(reading, errors).ConfigureAwait(true);
 				return (1, output.ToString(), "Hoop for Terminal 没有在时限内完成。");
 			}
 			// Waits for stdout to be read to the end, so the returned output is complete after

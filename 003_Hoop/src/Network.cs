@@ -72,6 +72,9 @@ public sealed class NetworkClient
 		var start=new ProcessStartInfo(executable){UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true};
 		start.ArgumentList.Add("--hoop-control");start.ArgumentList.Add(command);
 		using var process=Process.Start(start)??throw new NetworkException(NetworkErrorKind.Missing);
+		// Stderr is drained and discarded alongside stdout, so helper diagnostics can never fill
+		// the pipe and stall the helper.
+		var errors=process.StandardError.BaseStream.CopyToAsync(Stream.Null,cancellation);
 		try
 		{
 			// Stdin must be written in full and then closed before stdout is read. Without the
@@ -93,6 +96,7 @@ public sealed class NetworkClient
 			// Waiting for exit after stdout ends keeps the process from being disposed while it is
 			// still running. This wait is also bounded by the deadline.
 			await process.WaitForExitAsync(cancellation).ConfigureAwait(false);
+			await errors.ConfigureAwait(false);
 			// Stdout is intentionally only the typed reply. Connection logs/secrets must never be echoed or persisted.
 			return buffer.ToArray();
 		}
@@ -183,7 +187,7 @@ public sealed class OwnerCookieSource
 		foreach(var cookie in eligible)
 		{
 			var created=manager.CreateCookie(cookie.Name,cookie.Value,cookie.Domain,cookie.Path);
-			created.IsSecure=cookie.Secure;created.IsHttpOnly=false;created.SameSite=Microsoft.Web.WebView2.Core.CoreWebView2CookieSameSiteKind.None;
+			created.IsSecure=cookie.Secure;created.IsHttpOnly=cookie.HttpOnly;created.SameSite=Microsoft.Web.WebView2.Core.CoreWebView2CookieSameSiteKind.Lax;
 			// A cookie whose expiry is already past is written without an expiry, so it becomes a
 			// session cookie rather than expiring at once.
 			if(cookie.Expires>now)created.Expires=cookie.Expires.Value.UtcDateTime;

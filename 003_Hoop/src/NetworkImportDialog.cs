@@ -89,10 +89,10 @@ public sealed class NetworkImportDialog : Window
 
     private void Refresh()
     {
-        // Saving needs a successful preview, no work in flight, and nothing saved yet. Connect is
-        // offered only when importing a new profile, never when editing one.
+        // Saving needs a successful preview, no work in flight, and nothing saved yet. Connect
+        // needs a successful preview and no work in flight; when editing it retries the connection.
         save.IsEnabled = previewReply?.Ok == true && !busy && savedProfileId == null;
-        connect.IsEnabled = previewReply?.Ok == true && !busy && profileId == null;
+        connect.IsEnabled = previewReply?.Ok == true && !busy;
         read.IsEnabled = !busy && savedProfileId == null;
         // After a save the source is locked, since the dialog's content now belongs to the stored
         // profile.
@@ -164,9 +164,9 @@ public sealed class NetworkImportDialog : Window
             savedProfileId = reply.SelectedId;
             if (alsoConnect)
             {
-                // A save that returns no id cannot be connected. The profile is kept and the
-                // dialog stays open.
-                string? id = reply.SelectedId; if (id == null) { notice.Text = "配置已保存，但未取得可连接的配置。"; busy = false; Refresh(); return; }
+                // An edit connects the edited profile. A save that returns no id cannot be
+                // connected. The profile is kept and the dialog stays open.
+                string? id = profileId ?? reply.SelectedId; if (id == null) { notice.Text = "配置已保存，但未取得可连接的配置。"; busy = false; Refresh(); return; }
                 var connection = await client.RunAsync("connect", new Dictionary<string, string> { ["id"] = id });
                 if (token != generation) return;
                 if (!connection.Ok) { notice.Text = connection.Error ?? connection.Detail ?? "配置已保存，但连接没有完成。"; busy = false; Refresh(); return; }

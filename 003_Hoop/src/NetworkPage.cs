@@ -33,8 +33,8 @@ public sealed class NetworkPage
     private bool busy, loaded, canConnect, showOther, autoStart;
     private string? selectedId;
     /// <summary>
-    /// Holds the most recent throughput request so that AskAsync can wait for it and never send a
-    /// command while a sample is still in flight.
+    /// Holds the most recent throughput request or status poll so that AskAsync can wait for it and
+    /// never send a command while a sample or poll is still in flight.
     /// </summary>
     private Task sampleTask = Task.CompletedTask;
     private string message = string.Empty;
@@ -46,8 +46,9 @@ public sealed class NetworkPage
     {
         this.shell = shell;
         // The awaited lambda keeps PollAsync exceptions on the dispatcher. PollAsync catches
-        // NetworkException itself.
-        poll.Tick += async (_, _) => await PollAsync();
+        // NetworkException itself. A poll that is still reading is held like a sample, so AskAsync
+        // waits for it.
+        poll.Tick += async (_, _) => { var polling = PollAsync(); if (!polling.IsCompleted) { sampleTask = polling; } await polling; };
         sample.Tick += (_, _) => SampleTick();
     }
 
@@ -458,9 +459,9 @@ public sealed class NetworkPage
             return;
         }
         polls++;
-        // A busy tick still uses up the budget, so 30 ticks bound the wall time even when commands
-        // keep running.
-        if (busy) { return; }
+        // A busy tick, or one that finds the last read still pending, still uses up the budget, so
+        // 30 ticks bound the wall time even when commands keep running.
+        if (busy || !sampleTask.IsCompleted) { return; }
         var token = generation;
         try
         {

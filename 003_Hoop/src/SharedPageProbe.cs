@@ -293,6 +293,15 @@ public static class SharedPageProbe
                     web.Arrange(new Rect(0, 0, resizeViewport.Width, resizeViewport.Height));
                     host.UpdateLayout();
                     web.UpdateLayout();
+                    await core.CallDevToolsProtocolMethodAsync(
+                        "Emulation.setDeviceMetricsOverride",
+                        JsonSerializer.Serialize(new
+                        {
+                            width = resizeViewport.Width,
+                            height = resizeViewport.Height,
+                            deviceScaleFactor = 2,
+                            mobile = false
+                        }));
                 }
                 CurrentPhase = "navigate";
                 // RunContinuationsAsynchronously keeps the code after the await from running

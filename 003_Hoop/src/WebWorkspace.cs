@@ -74,7 +74,7 @@ public sealed class WebWorkspace: IDisposable
 			// that case.
 			if(disposed)return;await ConfigureAsync(next.CoreWebView2);next.PreviewKeyDown+=OnKeyDown;cookies.Adopt(next.CoreWebView2);
 			next.CoreWebView2.NavigationCompleted+=async(_,e)=>{if(disposed)return;
-				if(e.IsSuccess){failure.Text="";status.Text=address.Host+(localStatus.Length==0?"":" · "+localStatus);BroadcastShellInfo(next.CoreWebView2);await cookies.RefreshAsync();}
+				if(e.IsSuccess){failure.Text="";next.Visibility=Visibility.Visible;status.Text=address.Host+(localStatus.Length==0?"":" · "+localStatus);BroadcastShellInfo(next.CoreWebView2);await cookies.RefreshAsync();}
 				else if(e.WebErrorStatus!=CoreWebView2WebErrorStatus.OperationCanceled)Fail("暂时无法打开你的 Hoop。请检查网络，然后在本机工具中选择“重新加载页面”。");
 			};
 			next.CoreWebView2.ProcessFailed+=(_,e)=>{if(e.ProcessFailedKind is CoreWebView2ProcessFailedKind.BrowserProcessExited or CoreWebView2ProcessFailedKind.RenderProcessExited or CoreWebView2ProcessFailedKind.RenderProcessUnresponsive)Fail("页面进程已中断。可重新加载页面；进行中的任务仍由 Hoop 和 Terminal 保持。");};
