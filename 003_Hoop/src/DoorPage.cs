@@ -406,10 +406,11 @@ public sealed class DoorPage
         // Focus is set after Loaded at Input priority because a control that is not in the visual
         // tree yet cannot take keyboard focus. A control already loaded, such as the code box shown
         // later, has no Loaded to come and is focused at once.
-        if (field.IsLoaded) { _ = field.Dispatcher.BeginInvoke(() => System.Windows.Input.Keyboard.Focus(field), System.Windows.Threading.DispatcherPriority.Input); return; }
-        field.Loaded += (_, _) => _ = field.Dispatcher.BeginInvoke(
+        void Take() => _ = field.Dispatcher.BeginInvoke(
             () => System.Windows.Input.Keyboard.Focus(field),
             System.Windows.Threading.DispatcherPriority.Input);
+        if (field.IsLoaded) Take();
+        else field.Loaded += (_, _) => Take();
     }
 }
 

@@ -181,7 +181,7 @@ public static class InstalledCopy {
         }
     }
 
-    private static string Resolve(string folder) {
+    internal static string Resolve(string folder) {
         var directory = new DirectoryInfo(folder);
         return directory.ResolveLinkTarget(true)?.FullName ?? directory.FullName;
     }
@@ -197,7 +197,7 @@ public static class Installer {
         var launch = !arguments.Contains("--no-launch");
         var self = Path.TrimEndingDirectorySeparator(Path.GetFullPath(AppContext.BaseDirectory));
         // Launched through `current`, this copy is the version folder that the link points at.
-        self = Path.TrimEndingDirectorySeparator(new DirectoryInfo(self).ResolveLinkTarget(true)?.FullName ?? self);
+        self = Path.TrimEndingDirectorySeparator(InstalledCopy.Resolve(self));
         var target = Path.Combine(InstalledCopy.VersionsFolder, version);
         // Re-running the installed copy's own installer changes nothing and returns 0.
         if (string.Equals(self, Path.TrimEndingDirectorySeparator(Path.GetFullPath(target)),
