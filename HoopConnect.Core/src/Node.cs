@@ -96,7 +96,7 @@ public sealed record Node(string Server, int ServerPort, string Password, string
             parsed.Host.Length == 0)
             throw new NodeException(NodeErrorKind.Invalid);
 
-        var username = parsed.UserInfo;
+        var password = parsed.UserInfo;
         // Only the presence of these keys matters, even with an empty value. They are reported as
         // Unsupported rather than Invalid so the user sees the other message.
         if (parsed.HasQueryKey("obfs") || parsed.HasQueryKey("obfs-password") ||
@@ -114,7 +114,7 @@ public sealed record Node(string Server, int ServerPort, string Password, string
         var node = new Node(
             parsed.Host,
             parsed.Port ?? 443,
-            username,
+            password,
             parsed.Query("sni") ?? parsed.Query("peer") ?? parsed.Host);
         node.Validate();
         return node;
@@ -155,10 +155,10 @@ public sealed record Node(string Server, int ServerPort, string Password, string
             throw new NodeException(NodeErrorKind.Invalid);
         // Other outbound types are ignored. Zero or several hysteria2 entries are both treated as
         // Unsupported.
-        var node = outbounds.OfType<JsonObject>()
+        var hysteria2 = outbounds.OfType<JsonObject>()
             .Where(item => Text(item["type"]) == "hysteria2").ToList();
-        if (node.Count != 1) throw new NodeException(NodeErrorKind.Unsupported);
-        var item = node[0];
+        if (hysteria2.Count != 1) throw new NodeException(NodeErrorKind.Unsupported);
+        var item = hysteria2[0];
         var server = Text(item["server"]);
         var port = Integer(item["server_port"]);
         var password = Text(item["password"]);
