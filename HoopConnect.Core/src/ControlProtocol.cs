@@ -85,8 +85,8 @@ public static class ControlProtocol
         foreach (var pair in root)
         {
             // Keys other than these three are ignored, whatever they hold.
-            var value = pair.Key is "id" or "name" or "content";
-            if (value && pair.Value is not null && Node.Text(pair.Value) is null)
+            var known = pair.Key is "id" or "name" or "content";
+            if (known && pair.Value is not null && Node.Text(pair.Value) is null)
                 throw new ControlException(ControlErrorKind.InvalidRequest);
         }
         return new ControlRequest { Id = Node.Text(root["id"]), Name = Node.Text(root["name"]), Content = Node.Text(root["content"]) };
