@@ -52,8 +52,8 @@ public sealed record ConnectionStatus
             problems.Add(new(code, message));
         }
         double? startedAt = null;
-        if (root["connection_started_at"] is JsonValue began && began.TryGetValue<double>(out var began_at))
-            startedAt = began_at;
+        if (root["connection_started_at"] is JsonValue began && began.TryGetValue<double>(out var beganAt))
+            startedAt = beganAt;
         return new()
         {
             Ok = ok, Phase = phase, Detail = Node.Text(root["detail"]),
