@@ -301,20 +301,20 @@ public sealed class ControlService
         ControlResponse last = new() { Ok = false, Error = "开机自动连接没有等到可用的网络。" };
         while (_now() < deadline)
         {
-            var checked_ = Runtime("recheck");
+            var rechecked = Runtime("recheck");
             // These phases mean a tunnel is already up or on its way, so the recheck result is
             // returned as is and no second connect is started.
-            if (checked_.Phase is "connected" or "connecting" or "prepared" or "recovering")
-                return checked_;
+            if (rechecked.Phase is "connected" or "connecting" or "prepared" or "recovering")
+                return rechecked;
             // A "disconnected" phase means the user turned the tunnel off by hand. That choice is
             // respected and no reconnect is attempted.
-            if (checked_.Phase == "disconnected")
-                return WithAutoStart(new() { Ok = true, Phase = checked_.Phase, Detail = "已手动断开，不自动重连。" });
+            if (rechecked.Phase == "disconnected")
+                return WithAutoStart(new() { Ok = true, Phase = rechecked.Phase, Detail = "已手动断开，不自动重连。" });
             // Connect only when the service is installed, allows connecting and reports no
             // problem. Anything else falls through and waits for the next round.
-            if (checked_.Ok && checked_.CanConnect == true && checked_.Phase != "setup" && checked_.ProblemCode is null)
+            if (rechecked.Ok && rechecked.CanConnect == true && rechecked.Phase != "setup" && rechecked.ProblemCode is null)
                 return WithAutoStart(Runtime("connect", node));
-            last = checked_;
+            last = rechecked;
             _sleep(TimeSpan.FromSeconds(10));
         }
         // A last recheck that was Ok but never became connectable still counts as a timeout, so it
