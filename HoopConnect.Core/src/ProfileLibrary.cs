@@ -286,7 +286,7 @@ public static class ProfileNaming
             var suffix = " (" + number.ToString(CultureInfo.InvariantCulture) + ")";
             // The base is shortened so that base plus suffix stays within 60 text elements, for
             // example a 60-element name followed by " (2)" keeps 56 elements.
-            var named = Prefix(candidate, Math.Max(1, 60 - suffix.Length)) + suffix;
+            var named = Prefix(candidate, Math.Max(1, ProfileLibrary.MaxNameLength - suffix.Length)) + suffix;
             if (!taken.Contains(Fold(named))) return named;
         }
     }
@@ -313,7 +313,7 @@ public static class ProfileNaming
         // A name that contains the node's password is discarded so the secret never appears as a
         // label.
         if (node is not null && node.Password.Length > 0 && clean.Contains(node.Password, StringComparison.Ordinal)) return null;
-        return Prefix(clean, 60).Trim();
+        return Prefix(clean, ProfileLibrary.MaxNameLength).Trim();
     }
 
     private static Node? InferNode(string? text, byte[]? json)
