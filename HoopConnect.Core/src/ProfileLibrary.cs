@@ -333,7 +333,7 @@ public static class ProfileNaming
     private static JsonObject? ParsedObject(byte[]? data)
     {
         // Inputs larger than 2,000,000 bytes are not parsed for naming.
-        if (data is null || data.Length > 2_000_000) return null;
+        if (data is null || data.Length > Node.MaxImportBytes) return null;
         try { return JsonNode.Parse(data) as JsonObject; } catch (JsonException) { return null; }
     }
 
