@@ -214,7 +214,7 @@ internal sealed class SmallUri
     /// <summary>
     /// A list instead of a dictionary keeps duplicate keys in order. Query returns the first match.
     /// </summary>
-    private readonly System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string?>> _query = new();
+    private readonly List<KeyValuePair<string, string?>> _query = new();
 
     private SmallUri(string scheme, string userInfo, string host, int? port, string path,
         string? fragment)
@@ -346,7 +346,7 @@ internal sealed class SmallUri
     private static string Unescape(string value)
     {
         if (!value.Contains('%', StringComparison.Ordinal)) return value;
-        var bytes = new System.Collections.Generic.List<byte>(value.Length);
+        var bytes = new List<byte>(value.Length);
         for (var index = 0; index < value.Length; index++)
         {
             var ch = value[index];

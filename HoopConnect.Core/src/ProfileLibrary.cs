@@ -300,7 +300,7 @@ public static class ProfileNaming
             // Tabs and line breaks become spaces, and other control and format characters are
             // dropped; the later split then collapses runs of whitespace into single spaces.
             if (rune.Value is '\t' or '\n' or '\r') output.Append(' ');
-            else if (System.Text.Rune.GetUnicodeCategory(rune) is not (System.Globalization.UnicodeCategory.Control or System.Globalization.UnicodeCategory.Format))
+            else if (Rune.GetUnicodeCategory(rune) is not (UnicodeCategory.Control or UnicodeCategory.Format))
                 output.Append(rune.ToString());
         }
         var clean = string.Join(' ', output.ToString().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)).Trim();
