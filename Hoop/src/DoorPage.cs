@@ -357,7 +357,7 @@ public sealed class DoorPage
         System.Windows.Automation.AutomationProperties.SetName(field, name);
         slot = Slot(field, placeholder, field.Text.Length == 0);
         // Slot always adds the field first and the hint second, so index 1 is the placeholder.
-        TextBlock hint = (TextBlock)((Grid)slot).Children[1];
+        TextBlock hint = (TextBlock)slot.Children[1];
         field.TextChanged += (_, _) => hint.Visibility = field.Text.Length == 0
             ? Visibility.Visible : Visibility.Collapsed;
         return field;
@@ -370,7 +370,7 @@ public sealed class DoorPage
         System.Windows.Automation.AutomationProperties.SetName(field, placeholder);
         // A new PasswordBox is always empty, so its hint starts out visible.
         slot = Slot(field, placeholder, true);
-        TextBlock hint = (TextBlock)((Grid)slot).Children[1];
+        TextBlock hint = (TextBlock)slot.Children[1];
         field.PasswordChanged += (_, _) => hint.Visibility = field.Password.Length == 0
             ? Visibility.Visible : Visibility.Collapsed;
         return field;
