@@ -80,14 +80,14 @@ sealed class InlineColorPicker:StackPanel
         AutomationProperties.SetName(hue,label+"色相");
         AutomationProperties.SetName(Hex,label+"色号");
         // Angle 0 runs left to right: white at saturation 0 fades to the bare hue at saturation 1.
-        var h=new LinearGradientBrush(Colors.White,Colors.Transparent,
+        var white=new LinearGradientBrush(Colors.White,Colors.Transparent,
             0);
         // Angle 90 runs top to bottom and sits above the white layer, so brightness 1 is at the
         // top and 0 at the bottom over every saturation.
-        var sat=new LinearGradientBrush(Colors.Transparent,Colors.Black,
+        var black=new LinearGradientBrush(Colors.Transparent,Colors.Black,
             90);
-        square.Children.Add(new System.Windows.Shapes.Rectangle{Fill=h});
-        square.Children.Add(new System.Windows.Shapes.Rectangle{Fill=sat});
+        square.Children.Add(new System.Windows.Shapes.Rectangle{Fill=white});
+        square.Children.Add(new System.Windows.Shapes.Rectangle{Fill=black});
         // Clicks go through the marker to the square beneath it.
         var markerHost=new Canvas{IsHitTestVisible=false};
         markerHost.Children.Add(marker);
