@@ -164,19 +164,19 @@ sealed class InlineColorPicker:StackPanel
         // V is the largest channel, S=(V-Min)/V.
         double max=Math.Max(color.R,Math.Max(color.G,color.B))/255.0,
             min=Math.Min(color.R,Math.Min(color.G,color.B))/255.0,
-            dominant=max-min;
+            chroma=max-min;
         // Achromatic input keeps the last hue.
         brightness=max;
-        saturation=max==0?0:dominant/max;
-        if(dominant>0)
+        saturation=max==0?0:chroma/max;
+        if(chroma>0)
         {
             double red=color.R/255.0,green=color.G/255.0,
                 blue=color.B/255.0;
             // Adding 360 before the modulo wraps negative sectors. For example, #FF00FF gives
             // (0-1)/1*60 = -60, which becomes 300.
-            hue.Value=(((max==red?(green-blue)/dominant:
-                max==green?(blue-red)/dominant+2:
-                (red-green)/dominant+4)*60)+360)%360;
+            hue.Value=(((max==red?(green-blue)/chroma:
+                max==green?(blue-red)/chroma+2:
+                (red-green)/chroma+4)*60)+360)%360;
         }
         Draw();
         updating=false;
