@@ -110,8 +110,8 @@ public sealed class NetworkImportDialog : Window
         busy = true; notice.Text = "正在读取配置预览…"; Refresh();
         // The generation is bumped here too, so a read started after a text change supersedes
         // every earlier read.
-        string original = input; int token = ++generation;
-        _ = ReadPreviewAsync(original, token);
+        int token = ++generation;
+        _ = ReadPreviewAsync(input, token);
     }
 
     private async Task ReadPreviewAsync(string input, int token)
