@@ -340,14 +340,14 @@ public static class SharedPageProbe
                 // The geometry script returns a JSON string. If the value comes back as a string
                 // it is unwrapped, otherwise the raw JSON is used, and either way it is parsed
                 // into a node for the output.
-                var api = await EvaluateAsync(core,
+                var geometry = await EvaluateAsync(core,
                     "JSON.stringify({body:document.body.getBoundingClientRect().toJSON()," +
                     "elements:[...document.querySelectorAll('*')].map(e=>({tag:e.tagName," +
                     "rect:e.getBoundingClientRect().toJSON()}))})");
-                var apiJson = api.ValueKind == JsonValueKind.String
-                    ? api.GetString()!
-                    : api.GetRawText();
-                var dom = JsonNode.Parse(apiJson);
+                var geometryJson = geometry.ValueKind == JsonValueKind.String
+                    ? geometry.GetString()!
+                    : geometry.GetRawText();
+                var dom = JsonNode.Parse(geometryJson);
                 var path = Path.Combine(outputDirectory, "shared-page-" + Guid.NewGuid().ToString("N") + ".png");
                 using var capture = JsonDocument.Parse(await core.CallDevToolsProtocolMethodAsync(
                     "Page.captureScreenshot", "{\"format\":\"png\",\"fromSurface\":true}"));
