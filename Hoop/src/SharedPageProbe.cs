@@ -62,37 +62,37 @@ public static class SharedPageProbe
         // Only the first non-empty line decides the cleanup mode, the profile id and the timeout
         // budget; the remaining lines are read again later as the requests to navigate. Blank
         // lines are dropped, so input made only of newlines fails here.
-        var raw = input.Split('\n', StringSplitOptions.RemoveEmptyEntries)
+        var first = input.Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .Select(Parse)
             .FirstOrDefault() ?? throw new InvalidDataException("probe request");
         // A cleanup request deletes the named profile folder under the temp directory and returns
         // without creating a window or a browser. The id is validated first because it becomes
         // part of a path that is deleted recursively.
-        if (raw.CleanupProfileId is { } cleanupId)
+        if (first.CleanupProfileId is { } cleanupId)
         {
             ValidateProfile(cleanupId);
             var cleanupPath = Path.Combine(Path.GetTempPath(), "hoop-shared-page-probe-" + cleanupId);
             if (Directory.Exists(cleanupPath))
                 Directory.Delete(cleanupPath, recursive: true);
-            Console.WriteLine(JsonSerializer.Serialize(new { id = raw.Id, ok = true, cleanup = new { profileId = cleanupId } }));
+            Console.WriteLine(JsonSerializer.Serialize(new { id = first.Id, ok = true, cleanup = new { profileId = cleanupId } }));
             return;
         }
-        if (raw.ProfileId is not null)
-            ValidateProfile(raw.ProfileId);
+        if (first.ProfileId is not null)
+            ValidateProfile(first.ProfileId);
         // Viewport size is enforced here before any window exists, so an out-of-range first
         // request fails without opening a browser. Each bound applies to width and height
         // separately.
-        if (raw.Viewport is { Width: < 320 or > 4096, Height: < 320 or > 4096 } or
+        if (first.Viewport is { Width: < 320 or > 4096, Height: < 320 or > 4096 } or
             { Width: < 320 or > 4096 } or
             { Height: < 320 or > 4096 })
             throw new InvalidDataException("viewport must be 320..4096");
         CurrentPhase = "create-profile";
         var profilePath = Path.Combine(
             Path.GetTempPath(),
-            "hoop-shared-page-probe-" + (raw.ProfileId ?? Guid.NewGuid().ToString("N")));
+            "hoop-shared-page-probe-" + (first.ProfileId ?? Guid.NewGuid().ToString("N")));
         Directory.CreateDirectory(profilePath);
-        var width = raw.Viewport?.Width ?? 1020.0;
-        var height = raw.Viewport?.Height ?? 768.0;
+        var width = first.Viewport?.Width ?? 1020.0;
+        var height = first.Viewport?.Height ?? 768.0;
         var host = new Window
         {
             Width = width,
@@ -205,7 +205,7 @@ public static class SharedPageProbe
                         "probe URL must be HTTPS shared.example or loopback HTTP");
                 // HTTPS targets require a profileId taken from the first line, not from the
                 // current request. Loopback HTTP fixtures may run with a throwaway profile.
-                if (target.Scheme == "https" && string.IsNullOrWhiteSpace(raw.ProfileId))
+                if (target.Scheme == "https" && string.IsNullOrWhiteSpace(first.ProfileId))
                     throw new InvalidDataException("HTTPS probe requires profileId");
                 // The cookie must be decimal Unix seconds, a dot, and 64 lowercase hex digits. The
                 // regex guarantees a dot, which the later IndexOf call depends on.
@@ -398,7 +398,7 @@ public static class SharedPageProbe
             host.Close();
             // Only throwaway profiles are deleted. Failures are ignored because the browser
             // process may still hold files in the folder.
-            if (raw.ProfileId is null)
+            if (first.ProfileId is null)
             {
                 try { Directory.Delete(profilePath, recursive: true); }
                 catch { }
