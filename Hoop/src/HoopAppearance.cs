@@ -164,18 +164,18 @@ public static class HoopAppearance
         "iris" => Dark ? Color.FromRgb(163, 122, 250) : Color.FromRgb(112, 69, 209),
         _ => Dark ? Color.FromRgb(245, 179, 1) : Hex("9C7500")
     };
-    public static Color Owner => Palette is null ? Hex(Dark ? "F5B301" : "9C7500") : Hex(Palette.Owner);
-    public static Color Agent => Palette is null ? Hex(Dark ? "5B9BEF" : "2A78D6") : Hex(Palette.Agent);
+    public static Color Owner => Palette is null ? Hex(Dark ? NativeDesignTokens.DarkOwner : NativeDesignTokens.LightOwner) : Hex(Palette.Owner);
+    public static Color Agent => Palette is null ? Hex(Dark ? NativeDesignTokens.DarkAgent : NativeDesignTokens.LightAgent) : Hex(Palette.Agent);
     public static Color Gate => Warning;
-    public static Color Success => Palette is null ? Hex(Dark ? "6FBF85" : "3F9E58") : Hex(Palette.Success);
+    public static Color Success => Palette is null ? Hex(Dark ? NativeDesignTokens.DarkSuccess : NativeDesignTokens.LightSuccess) : Hex(Palette.Success);
 
-    public static Color Background => Palette is null ? Hex(Dark ? "141410" : "FCFBF6")
+    public static Color Background => Palette is null ? Hex(Dark ? NativeDesignTokens.DarkBackground : NativeDesignTokens.LightBackground)
         : Hex(Palette.Background);
 
-    public static Color Sidebar => Palette is null ? Hex(Dark ? "191812" : "F5F3EB")
+    public static Color Sidebar => Palette is null ? Hex(Dark ? NativeDesignTokens.DarkSidebar : NativeDesignTokens.LightSidebar)
         : Hex(Palette.Sidebar);
 
-    public static Color RailInk => Palette is null ? Hex(Dark ? "969184" : "747167")
+    public static Color RailInk => Palette is null ? Hex(Dark ? NativeDesignTokens.DarkRailInk : NativeDesignTokens.LightRailInk)
         : Hex(Palette.Dim);
 
     /// <summary>Ink at 10% in light mode, 12% in dark.</summary>
@@ -260,8 +260,8 @@ public static class HoopAppearance
     public static Color Disabled => Dark ? Argb(64, 255, 255, 255) : Argb(61, 0, 0, 0);
 
     // Status colours.
-    public static Color Warning => Palette is null ? Hex(Dark ? "D99A55" : "C77B28") : Hex(Palette.Warning);
-    public static Color Failure => Palette is null ? Hex(Dark ? "E66767" : "D03B3B") : Hex(Palette.Failure);
+    public static Color Warning => Palette is null ? Hex(Dark ? NativeDesignTokens.DarkWarning : NativeDesignTokens.LightWarning) : Hex(Palette.Warning);
+    public static Color Failure => Palette is null ? Hex(Dark ? NativeDesignTokens.DarkFailure : NativeDesignTokens.LightFailure) : Hex(Palette.Failure);
 
     public static Brush AccentBrush => Frozen(Accent);
     public static Brush OwnerBrush => Frozen(Owner);
