@@ -48,19 +48,19 @@ public sealed record HoopDesktopScreen(int X, int Y, int Width, int Height)
         }
         // Rounding can reach Width, so the value is clamped to Width-1. Example: with x-left=888,
         // Width=1920 and rendered width 888, the result is 1920, which becomes 1919.
-        var device_x = Math.Clamp(
+        var deviceX = Math.Clamp(
             (int)Math.Round((x - left) * Width / renderedWidth),
             0,
             Width - 1
         );
-        var device_y = Math.Clamp(
+        var deviceY = Math.Clamp(
             (int)Math.Round((y - top) * Height / renderedHeight),
             0,
             Height - 1
         );
         // The display origin is added so the point is in the whole system's coordinates, where
         // secondary monitors can sit at offsets.
-        return new HoopDesktopPoint(X + device_x, Y + device_y);
+        return new HoopDesktopPoint(X + deviceX, Y + deviceY);
     }
 
     /// <summary>读取设备返回的显示器范围。</summary>
