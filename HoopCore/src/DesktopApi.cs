@@ -155,25 +155,25 @@ public sealed class HoopDesktopApi(HoopWorkspaceApi api, string host)
         }
         // The checks run in this order so the user sees the most specific cause first:
         // unsupported, then remote off, then permissions, then any other failure.
-        if (HoopJsonFalse(desktop, "supported"))
+        if (IsExplicitFalse(desktop, "supported"))
         {
             throw new InvalidOperationException("此设备尚未提供桌面控制。");
         }
-        if (HoopJsonFalse(desktop, "remoteEnabled"))
+        if (IsExplicitFalse(desktop, "remoteEnabled"))
         {
             throw new InvalidOperationException("设备上的远程控制开关已关闭，请在那台设备的 Hoop 中开启。");
         }
         // A permission counts as denied only when it is an explicit false, whether at the top
         // level or under permissions.
         if (new[] { "screenCapture", "accessibility", "permission" }.Any(key =>
-            HoopJsonFalse(desktop, key)) ||
+            IsExplicitFalse(desktop, key)) ||
             (desktop["permissions"] is JsonObject permissions &&
                 new[] { "screenCapture", "accessibility" }.Any(key =>
-                    HoopJsonFalse(permissions, key))))
+                    IsExplicitFalse(permissions, key))))
         {
             throw new InvalidOperationException("设备尚未允许屏幕捕获或控制，请在该设备中管理权限。");
         }
-        if (HoopJsonFalse(desktop, "ok") || desktop["error"] is not null)
+        if (IsExplicitFalse(desktop, "ok") || desktop["error"] is not null)
         {
             throw new InvalidOperationException("设备没有确认这次桌面操作，请核对画面后重试。");
         }
@@ -181,7 +181,7 @@ public sealed class HoopDesktopApi(HoopWorkspaceApi api, string host)
     }
 
     /// <summary>明确的 false 才代表设备端缺权限。</summary>
-    private static bool HoopJsonFalse(JsonObject data, string key) =>
+    private static bool IsExplicitFalse(JsonObject data, string key) =>
         data[key] is JsonValue value && value.TryGetValue<bool>(out var flag) && !flag;
 
     /// <summary>从设备结果读取画面数据。</summary>
