@@ -67,10 +67,10 @@ public sealed record HoopDesktopScreen(int X, int Y, int Width, int Height)
     public static HoopDesktopScreen? Read(JsonNode? node)
     {
         var screen = new HoopDesktopScreen(
-            Json(node, "x"),
-            Json(node, "y"),
-            Json(node, "width"),
-            Json(node, "height")
+            Coordinate(node, "x"),
+            Coordinate(node, "y"),
+            Coordinate(node, "width"),
+            Coordinate(node, "height")
         );
         // Missing or non-integer fields read as 0, so a missing width or height rejects the
         // screen. Missing X or Y is accepted as 0.
@@ -81,8 +81,8 @@ public sealed record HoopDesktopScreen(int X, int Y, int Width, int Height)
     }
 
     /// <summary>从设备状态读取一个显示坐标。</summary>
-    internal static int Json(JsonNode? o, string key) =>
-        o?[key] is JsonValue value
+    internal static int Coordinate(JsonNode? node, string key) =>
+        node?[key] is JsonValue value
         && value.TryGetValue<int>(out var number)
             ? number
             : 0;
