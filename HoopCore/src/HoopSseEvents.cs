@@ -24,8 +24,8 @@ public static class HoopSseEvents
         if (HoopJson.Present(frame, "done"))
         {
             s = s with { Busy = false };
-            if (HoopJson.Text(frame, "text") is { } final_)
-                s = s with { LiveText = final_ };
+            if (HoopJson.Text(frame, "text") is { } finalText)
+                s = s with { LiveText = finalText };
         }
         return s;
     }
@@ -58,8 +58,8 @@ public static class HoopSseEvents
         if (HoopJson.Present(frame, "done"))
         {
             s = s with { Busy = false };
-            if (HoopJson.Text(frame, "text") is { } final_)
-                s = s with { LiveText = final_ };
+            if (HoopJson.Text(frame, "text") is { } finalText)
+                s = s with { LiveText = finalText };
         }
         return s;
     }
