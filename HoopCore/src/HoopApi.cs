@@ -682,9 +682,9 @@ public sealed class HoopApi : IHoopFiles, IDisposable
         if (attachments.Length > 0)
             body["images"] = new JsonArray(attachments.Select(
                 path => (JsonNode)JsonValue.Create(path)!).ToArray());
-        var prompt_ = HoopJson.Object(await JsonAsync("/api/mind/code/start", "POST", body, cancellation: cancellation).ConfigureAwait(false), "prompt");
+        var promptReply = HoopJson.Object(await JsonAsync("/api/mind/code/start", "POST", body, cancellation: cancellation).ConfigureAwait(false), "prompt");
         // A response without a `prompt` object yields two nulls rather than an error.
-        return prompt_ is { } value
+        return promptReply is { } value
             ? (HoopJson.Text(value, "id"), HoopJson.Text(value, "state"))
             : (null, null);
     }
