@@ -166,7 +166,7 @@ public sealed class HoopApi : IHoopFiles, IDisposable
         // to a generic failure by Validate.
         if (response.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Forbidden
             or HttpStatusCode.NotFound or HttpStatusCode.Conflict
-            or (HttpStatusCode)422 or HttpStatusCode.GatewayTimeout)
+            or HttpStatusCode.UnprocessableEntity or HttpStatusCode.GatewayTimeout)
         {
             byte[] errorBytes;
             try { errorBytes = await response.Content.ReadAsByteArrayAsync(deadline.Token).ConfigureAwait(false); }
