@@ -181,7 +181,7 @@ public sealed class HoopApi : IHoopFiles, IDisposable
             // to `Validate`, for example 404 to Incompatible.
             if (status is 400 or 409 or 422 || code?.StartsWith("err.host_", StringComparison.Ordinal) == true
                 || (status == 403 && code == "err.badpw"))
-                throw HoopConnectionException.Rejected((int)response.StatusCode, code);
+                throw HoopConnectionException.Rejected(status, code);
         }
         Validate(response);
         try { return await response.Content.ReadAsByteArrayAsync(deadline.Token).ConfigureAwait(false); }
