@@ -548,9 +548,8 @@ public static class TerminalRunFold
         return current;
     }
 
-    private static TerminalRun Resolve(TerminalRun run, string id, string opinion, bool keepPhase = false)
+    private static TerminalRun Resolve(TerminalRun run, string id, string decision, bool keepPhase = false)
     {
-        var decision = opinion;
         var entries = Replace(
             run.Entries,
             (entry) => entry.Kind == TerminalRunEntryKind.Approval && entry.Id == id && entry.Open,
