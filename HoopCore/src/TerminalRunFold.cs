@@ -521,11 +521,10 @@ public static class TerminalRunFold
             detail = tool.Summary;
         if (tool is not null && HoopJson.Text(asked, "tool") is null)
             title = $"允许 Hoop for Terminal 使用 {tool.Tool} 吗？";
-        var current = run with { Entries = new List<TerminalRunEntry>(run.Entries)
+        return run with { Entries = new List<TerminalRunEntry>(run.Entries)
         {
             new() { Kind = TerminalRunEntryKind.Approval, Id = id, Title = title, Detail = detail },
         }, Phase = run.Phase == TerminalRunPhase.Stopping ? run.Phase : TerminalRunPhase.WaitingApproval };
-        return current;
     }
 
     private static TerminalRun Question(TerminalRun run, string id, JsonElement asked)
@@ -535,7 +534,7 @@ public static class TerminalRunFold
             return existing.Open && run.Phase != TerminalRunPhase.Stopping
                 ? run with { Phase = TerminalRunPhase.WaitingAnswer }
                 : run;
-        var current = run with { Entries = new List<TerminalRunEntry>(run.Entries)
+        return run with { Entries = new List<TerminalRunEntry>(run.Entries)
         {
             new()
             {
@@ -545,7 +544,6 @@ public static class TerminalRunFold
                 Options = HoopJson.Strings(asked, "options"),
             },
         }, Phase = run.Phase == TerminalRunPhase.Stopping ? run.Phase : TerminalRunPhase.WaitingAnswer };
-        return current;
     }
 
     private static TerminalRun Resolve(TerminalRun run, string id, string decision, bool keepPhase = false)
