@@ -29,7 +29,7 @@ public static class HoopTokens
     /// Background tint opacity per token, e.g. inline code at 0.09 reads slightly stronger than a
     /// code block at 0.06.
     /// </summary>
-    public static double LabelAlpha(HoopBackgroundToken token) => token switch
+    public static double BackgroundAlpha(HoopBackgroundToken token) => token switch
     {
         HoopBackgroundToken.InlineCode => 0.09,
         HoopBackgroundToken.CodeBlock => 0.06,
