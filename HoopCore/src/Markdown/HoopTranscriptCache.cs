@@ -23,7 +23,7 @@ public sealed class HoopTranscriptCache
             _key = key;
             // History is rendered with an empty live reply; the live part is appended per call
             // instead.
-            _completed = HoopMarkdown.Transcript(messages, string.Empty, "你", "Hoop", style);
+            _completed = HoopMarkdown.Transcript(messages, string.Empty, HoopMarkdown.OwnerLabel, HoopMarkdown.AssistantLabel, style);
             // Exposed so callers can verify that streaming updates do not re-render history.
             HistoryRenderCount++;
         }
@@ -32,7 +32,7 @@ public sealed class HoopTranscriptCache
         // A fresh list leaves the cached document's blocks untouched when the live reply is added.
         var blocks = new List<HoopBlock>(_completed.Blocks)
         {
-            HoopMarkdown.RoleHeader("Hoop", false, _completed.Count == 0, style)
+            HoopMarkdown.RoleHeader(HoopMarkdown.AssistantLabel, false, _completed.Count == 0, style)
         };
         blocks.AddRange(HoopMarkdown.Body(live, style).Blocks);
         return new HoopDocument(blocks);
