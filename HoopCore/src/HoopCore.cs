@@ -36,9 +36,9 @@ public static class HoopConversationTitle
             line = next;
         }
         // Keep only the first sentence; when every part is blank the whole line stands.
-        var end = Regex.Split(line, @"[。！？!?；;\n]").FirstOrDefault(part => part.Trim().Length > 0) ?? line;
-        end = end.Trim(' ', '，', ',', '：', ':', '"', '“', '”', '`');
-        return Compact(end);
+        var sentence = Regex.Split(line, @"[。！？!?；;\n]").FirstOrDefault(part => part.Trim().Length > 0) ?? line;
+        sentence = sentence.Trim(' ', '，', ',', '：', ':', '"', '“', '”', '`');
+        return Compact(sentence);
     }
 
     public static string Compact(string title, int maximumCells = MaximumCells)
