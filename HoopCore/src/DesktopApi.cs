@@ -48,29 +48,29 @@ public sealed record HoopDesktopScreen(int X, int Y, int Width, int Height)
         }
         // Rounding can reach Width, so the value is clamped to Width-1. Example: with x-left=888,
         // Width=1920 and rendered width 888, the result is 1920, which becomes 1919.
-        var device_x = Math.Clamp(
+        var deviceX = Math.Clamp(
             (int)Math.Round((x - left) * Width / renderedWidth),
             0,
             Width - 1
         );
-        var device_y = Math.Clamp(
+        var deviceY = Math.Clamp(
             (int)Math.Round((y - top) * Height / renderedHeight),
             0,
             Height - 1
         );
         // The display origin is added so the point is in the whole system's coordinates, where
         // secondary monitors can sit at offsets.
-        return new HoopDesktopPoint(X + device_x, Y + device_y);
+        return new HoopDesktopPoint(X + deviceX, Y + deviceY);
     }
 
     /// <summary>读取设备返回的显示器范围。</summary>
     public static HoopDesktopScreen? Read(JsonNode? node)
     {
         var screen = new HoopDesktopScreen(
-            Json(node, "x"),
-            Json(node, "y"),
-            Json(node, "width"),
-            Json(node, "height")
+            Coordinate(node, "x"),
+            Coordinate(node, "y"),
+            Coordinate(node, "width"),
+            Coordinate(node, "height")
         );
         // Missing or non-integer fields read as 0, so a missing width or height rejects the
         // screen. Missing X or Y is accepted as 0.
@@ -81,8 +81,8 @@ public sealed record HoopDesktopScreen(int X, int Y, int Width, int Height)
     }
 
     /// <summary>从设备状态读取一个显示坐标。</summary>
-    internal static int Json(JsonNode? o, string key) =>
-        o?[key] is JsonValue value
+    internal static int Coordinate(JsonNode? node, string key) =>
+        node?[key] is JsonValue value
         && value.TryGetValue<int>(out var number)
             ? number
             : 0;
@@ -155,25 +155,25 @@ public sealed class HoopDesktopApi(HoopWorkspaceApi api, string host)
         }
         // The checks run in this order so the user sees the most specific cause first:
         // unsupported, then remote off, then permissions, then any other failure.
-        if (HoopJsonFalse(desktop, "supported"))
+        if (IsExplicitFalse(desktop, "supported"))
         {
             throw new InvalidOperationException("此设备尚未提供桌面控制。");
         }
-        if (HoopJsonFalse(desktop, "remoteEnabled"))
+        if (IsExplicitFalse(desktop, "remoteEnabled"))
         {
             throw new InvalidOperationException("设备上的远程控制开关已关闭，请在那台设备的 Hoop 中开启。");
         }
         // A permission counts as denied only when it is an explicit false, whether at the top
         // level or under permissions.
         if (new[] { "screenCapture", "accessibility", "permission" }.Any(key =>
-            HoopJsonFalse(desktop, key)) ||
+            IsExplicitFalse(desktop, key)) ||
             (desktop["permissions"] is JsonObject permissions &&
                 new[] { "screenCapture", "accessibility" }.Any(key =>
-                    HoopJsonFalse(permissions, key))))
+                    IsExplicitFalse(permissions, key))))
         {
             throw new InvalidOperationException("设备尚未允许屏幕捕获或控制，请在该设备中管理权限。");
         }
-        if (HoopJsonFalse(desktop, "ok") || desktop["error"] is not null)
+        if (IsExplicitFalse(desktop, "ok") || desktop["error"] is not null)
         {
             throw new InvalidOperationException("设备没有确认这次桌面操作，请核对画面后重试。");
         }
@@ -181,7 +181,7 @@ public sealed class HoopDesktopApi(HoopWorkspaceApi api, string host)
     }
 
     /// <summary>明确的 false 才代表设备端缺权限。</summary>
-    private static bool HoopJsonFalse(JsonObject data, string key) =>
+    private static bool IsExplicitFalse(JsonObject data, string key) =>
         data[key] is JsonValue value && value.TryGetValue<bool>(out var flag) && !flag;
 
     /// <summary>从设备结果读取画面数据。</summary>

@@ -166,7 +166,7 @@ public sealed class HoopApi : IHoopFiles, IDisposable
         // to a generic failure by Validate.
         if (response.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Forbidden
             or HttpStatusCode.NotFound or HttpStatusCode.Conflict
-            or (HttpStatusCode)422 or HttpStatusCode.GatewayTimeout)
+            or HttpStatusCode.UnprocessableEntity or HttpStatusCode.GatewayTimeout)
         {
             byte[] errorBytes;
             try { errorBytes = await response.Content.ReadAsByteArrayAsync(deadline.Token).ConfigureAwait(false); }
@@ -181,7 +181,7 @@ public sealed class HoopApi : IHoopFiles, IDisposable
             // to `Validate`, for example 404 to Incompatible.
             if (status is 400 or 409 or 422 || code?.StartsWith("err.host_", StringComparison.Ordinal) == true
                 || (status == 403 && code == "err.badpw"))
-                throw HoopConnectionException.Rejected((int)response.StatusCode, code);
+                throw HoopConnectionException.Rejected(status, code);
         }
         Validate(response);
         try { return await response.Content.ReadAsByteArrayAsync(deadline.Token).ConfigureAwait(false); }
@@ -682,9 +682,9 @@ public sealed class HoopApi : IHoopFiles, IDisposable
         if (attachments.Length > 0)
             body["images"] = new JsonArray(attachments.Select(
                 path => (JsonNode)JsonValue.Create(path)!).ToArray());
-        var prompt_ = HoopJson.Object(await JsonAsync("/api/mind/code/start", "POST", body, cancellation: cancellation).ConfigureAwait(false), "prompt");
+        var promptReply = HoopJson.Object(await JsonAsync("/api/mind/code/start", "POST", body, cancellation: cancellation).ConfigureAwait(false), "prompt");
         // A response without a `prompt` object yields two nulls rather than an error.
-        return prompt_ is { } value
+        return promptReply is { } value
             ? (HoopJson.Text(value, "id"), HoopJson.Text(value, "state"))
             : (null, null);
     }
