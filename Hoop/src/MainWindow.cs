@@ -578,6 +578,6 @@ public partial class MainWindow : Window,IHoopShell
     {
         var handle=new WindowInteropHelper(this).Handle;if(handle==IntPtr.Zero)return;
         var dark=HoopAppearance.Dark?1:0;DwmSetWindowAttribute(handle,DwmwaUseImmersiveDarkMode,ref dark,sizeof(int));
-        var backdrop=2;DwmSetWindowAttribute(handle,DwmwaSystemBackdropType,ref backdrop,sizeof(int));
+        var backdrop=SystemBackdropMica;DwmSetWindowAttribute(handle,DwmwaSystemBackdropType,ref backdrop,sizeof(int));
     }
 }
