@@ -214,7 +214,7 @@ public sealed class LocalHost
                     .ConfigureAwait(true);
             // Exit code 78 from "host start" means this computer is not yet confirmed on the
             // user's Hoop.
-            if (code == 78)
+            if (code == TerminalProtocol.NotConnected)
             {
                 terminal.MarkNotConnected();
                 throw new TerminalHostException("err.not_connected", "这台电脑的 Hoop for Terminal 还没有在你的 Hoop 上确认。到 apps 点「连接」。");
