@@ -229,7 +229,7 @@ public partial class MainWindow : Window,IHoopShell
         checkingLocalHost=true;
         try
         {
-            var split=false;
+            var authenticated=false;
             if(webPreferred&&WorkspaceHost.Visibility==Visibility.Visible&&workspace is not null)
             {
                 var origin=workspace.Origin;
@@ -239,8 +239,8 @@ public partial class MainWindow : Window,IHoopShell
                     // The origin is captured before the await, and the result only counts if the
                     // workspace still shows that same origin afterwards, so a reply for a Hoop the
                     // user has since left never marks the new one as authenticated.
-                    split=(await api.AuthStateAsync()).Login&&workspace?.Origin==origin;
-                    authenticatedWorkspaceOrigin=split?origin:null;
+                    authenticated=(await api.AuthStateAsync()).Login&&workspace?.Origin==origin;
+                    authenticatedWorkspaceOrigin=authenticated?origin:null;
                 }
                 catch(Exception ex) when(ex is HoopConnectionException or HttpRequestException or OperationCanceledException)
                 {
@@ -249,9 +249,9 @@ public partial class MainWindow : Window,IHoopShell
                     workspace.LocalStatus("尚未确认登录状态，本机连接会自动重试");
                 }
             }
-            // split is true only when sign-in was confirmed for the visible workspace. In every
-            // other case, including the non-web path, the host is maintained with false.
-            await Model.MaintainLocalHostAsync(split);
+            // authenticated is true only when sign-in was confirmed for the visible workspace. In
+            // every other case, including the non-web path, the host is maintained with false.
+            await Model.MaintainLocalHostAsync(authenticated);
             UpdateWebHostStatus();
         }
         finally{checkingLocalHost=false;}
