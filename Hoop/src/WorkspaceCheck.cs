@@ -30,7 +30,7 @@ public static class WorkspaceCheck
             }
             HoopWorkspaceApi api = new(client, "/api/mind");
             bool failed = false;
-            foreach ((string, string, string) probe in new[] {
+            foreach ((string name, string path, string key) in new[] {
                     ("files", "/files/list?dir=", "entries"), ("trash", "/files/trash", "items"),
                     ("memory", "/memory", "memories"), ("calendar", "/calendar", "events"),
                     ("routines", "/routines", "routines"), ("tasks", "/tasks", "records"),
@@ -38,7 +38,6 @@ public static class WorkspaceCheck
                     ("music", "/music?dir=Music", "tracks"), ("mail-accounts", "/mail/accounts", "accounts")
                 })
             {
-                (string name, string path, string key) = probe;
                 try
                 {
                     System.Text.Json.Nodes.JsonObject data = await api.ReadAsync(path);
