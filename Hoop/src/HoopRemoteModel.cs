@@ -818,10 +818,9 @@ public sealed partial class HoopRemoteModel
                 HoopRunners = runners;
             }
             var hosts = await hostsRead;
-            IReadOnlyList<HoopHost> listed = hosts is { } value
+            Hosts = hosts is { } value
                 ? HoopHost.Devices(value, LocalHost.KnownHostId())
                 : [];
-            Hosts = listed;
             // 只要这台电脑在列表里在线就算连到了同一个 Hoop；列表读取失败时不改状态。
             if (!ConnectingWebControl && hosts is { } reported &&
                 Host.Connected && Host.Hello is { } hello &&
