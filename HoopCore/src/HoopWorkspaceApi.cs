@@ -14,23 +14,23 @@ public sealed class HoopWorkspaceApi
 
     public async Task<JsonObject> ReadAsync(string path, CancellationToken cancellation = default)
     {
-        JsonElement b = await client.JsonAsync(prefix + path, "GET", null, cancellation).ConfigureAwait(false);
+        JsonElement reply = await client.JsonAsync(prefix + path, "GET", null, cancellation).ConfigureAwait(false);
         // A reply counts as failed when "ok" is present and false or when any "error" text is
         // present. A missing "ok" alone passes. Failures surface as status 409.
-        if (HoopJson.OptionalFlag(b, "ok") == false || HoopJson.Text(b, "error") != null) { throw HoopConnectionException.Rejected(409, HoopJson.Text(b, "error")); }
-        Version = HoopJson.Text(b, "version") ?? Version;
+        if (HoopJson.OptionalFlag(reply, "ok") == false || HoopJson.Text(reply, "error") != null) { throw HoopConnectionException.Rejected(409, HoopJson.Text(reply, "error")); }
+        Version = HoopJson.Text(reply, "version") ?? Version;
         // Reparses the raw text into a mutable JsonObject so callers can edit the result after the
         // underlying element is gone.
-        return JsonNode.Parse(b.GetRawText())!.AsObject();
+        return JsonNode.Parse(reply.GetRawText())!.AsObject();
     }
 
     public async Task<JsonObject> WriteAsync(
         string path, string method, JsonObject? body = null, CancellationToken cancellation = default)
     {
-        JsonElement b = await client.JsonAsync(prefix + path, method, body, cancellation).ConfigureAwait(false);
-        if (HoopJson.OptionalFlag(b, "ok") == false || HoopJson.Text(b, "error") != null) { throw HoopConnectionException.Rejected(409, HoopJson.Text(b, "error")); }
-        Version = HoopJson.Text(b, "version") ?? Version;
-        return JsonNode.Parse(b.GetRawText())!.AsObject();
+        JsonElement reply = await client.JsonAsync(prefix + path, method, body, cancellation).ConfigureAwait(false);
+        if (HoopJson.OptionalFlag(reply, "ok") == false || HoopJson.Text(reply, "error") != null) { throw HoopConnectionException.Rejected(409, HoopJson.Text(reply, "error")); }
+        Version = HoopJson.Text(reply, "version") ?? Version;
+        return JsonNode.Parse(reply.GetRawText())!.AsObject();
     }
 
     /// <summary>
