@@ -13,23 +13,23 @@ public sealed record HoopPreviewPage(
     {
         // Matching runs on the lower-cased name, so tokens are case-insensitive; a null name
         // decodes like an empty one, giving Home at 1280x840, light, amber.
-        var compact = (name ?? string.Empty).ToLowerInvariant();
-        var minimum = compact.Contains("minimum", StringComparison.Ordinal);
+        var text = (name ?? string.Empty).ToLowerInvariant();
+        var minimum = text.Contains("minimum", StringComparison.Ordinal);
         // "compact" is a plain substring, so any name containing it gets 720x480 unless "minimum"
         // also appears, which wins.
-        var narrow = compact.Contains("compact", StringComparison.Ordinal);
-        var wide = compact.Contains("wide", StringComparison.Ordinal);
+        var narrow = text.Contains("compact", StringComparison.Ordinal);
+        var wide = text.Contains("wide", StringComparison.Ordinal);
         // Size precedence is minimum, then compact, then wide, then the 1280x840 default; theme
         // precedence is yellow, white, jade, iris, then amber.
         return new(
-            Page(compact),
+            Page(text),
             minimum ? HoopPreviewPage.MinimumWidth : narrow ? 720 : wide ? 1440 : 1280,
             minimum ? HoopPreviewPage.MinimumHeight : narrow ? 480 : wide ? 900 : 840,
-            compact.Contains("dark", StringComparison.Ordinal),
-            compact.Contains("yellow", StringComparison.Ordinal) ? "yellow" :
-            compact.Contains("white", StringComparison.Ordinal) ? "white" :
-            compact.Contains("jade", StringComparison.Ordinal) ? "jade" :
-            compact.Contains("iris", StringComparison.Ordinal) ? "iris" : "amber");
+            text.Contains("dark", StringComparison.Ordinal),
+            text.Contains("yellow", StringComparison.Ordinal) ? "yellow" :
+            text.Contains("white", StringComparison.Ordinal) ? "white" :
+            text.Contains("jade", StringComparison.Ordinal) ? "jade" :
+            text.Contains("iris", StringComparison.Ordinal) ? "iris" : "amber");
     }
 
     /// <summary>
