@@ -15,7 +15,6 @@ public static HoopModels FromJson(JsonElement value)
 var models=new List<HoopModel>(HoopJson.Array(value,"models").Select(HoopModel.FromJson).Where(model=>model.Available));
 var defaultValue=HoopJson.Object(value,"default");
 // The default model is read without checking it appears in the filtered list.
-var result=new HoopModels(models,defaultValue is {}item?HoopJson.Text(item,"model"):null){Runners=HoopRunnerStatus.List(value,"runners"),
+return new HoopModels(models,defaultValue is {}item?HoopJson.Text(item,"model"):null){Runners=HoopRunnerStatus.List(value,"runners"),
 DefaultEffort=defaultValue is {}model&&HoopJson.Text(model,"effort") is "fast" or "standard" or "deep"?HoopJson.Text(model,"effort"):null};
-return result;
 }}

@@ -163,12 +163,11 @@ public sealed record HoopNavigationPreferences(
         }));
         if (reply?["ok"]?.GetValue<bool>() != true)
             throw new InvalidOperationException("侧栏设置未保存，请重试。");
-        var saved = value;
         var refreshed = await ReadAsync(api);
         // Compares the document that was sent with the re-read file after it has passed through
         // Read and Validate again, so any field the server dropped or changed fails the save even
         // when the put replied ok.
-        if (!JsonNode.DeepEquals(saved, refreshed.ToJson()))
+        if (!JsonNode.DeepEquals(value, refreshed.ToJson()))
         {
             throw new InvalidOperationException("侧栏设置回读不一致，请刷新核对。");
         }

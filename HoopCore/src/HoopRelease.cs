@@ -109,10 +109,9 @@ public sealed record HoopRelease(string Version, IReadOnlyList<HoopReleaseArtifa
 
     private static bool SafeFile(string file)
     {
-        var length = file.Length;
         // Only ASCII letters, digits, '-', '.' and '_' are allowed, so no path separator can
         // appear; a leading dot is refused too.
-        return length is > 0 and < 128
+        return file.Length is > 0 and < 128
             && file.All(static character => char.IsAsciiLetterOrDigit(character)
                 || character is '-' or '.' or '_')
             && !file.StartsWith('.');
