@@ -26,7 +26,7 @@ public static class HoopVpnImport
         HoopConnectionException { Kind: HoopConnectionErrorKind.Rejected, Status: 403 } => Permission,
         HoopConnectionException { Kind: HoopConnectionErrorKind.Trust } => Trust,
         HoopConnectionException { Kind: HoopConnectionErrorKind.Offline } => Offline,
-        HoopConnectionException => "无法读取配置链接。请检查链接是否仍有效，或下载配置文件后导入。",
+        HoopConnectionException => HoopNetworkHandoff.Download,
         OperationCanceledException => Timeout,
         HttpRequestException { HttpRequestError: HttpRequestError.SecureConnectionError } => Trust,
         _ => Offline
@@ -34,7 +34,7 @@ public static class HoopVpnImport
 
     public static string Validate(byte[] bytes)
     {
-        if (bytes.Length > 2_000_000) throw new HoopImportException("配置超过 2 MB，未导入。");
+        if (bytes.Length > 2_000_000) throw new HoopImportException(HoopNetworkHandoff.TooLarge);
         var text = System.Text.Encoding.UTF8.GetString(bytes);
         // Only a leading '{' after whitespace is checked here; full parsing happens elsewhere.
         if (!text.TrimStart().StartsWith('{')) throw new HoopImportException(InvalidDocument);
@@ -45,7 +45,7 @@ public static class HoopVpnImport
     {
         if (!input.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return input;
         if (!Uri.TryCreate(input, UriKind.Absolute, out var uri) || !HoopNetworkHandoff.ValidRemote(uri))
-            throw new HoopImportException("链接格式不受支持。请使用 HTTPS 配置地址、HY2 链接或 JSON 文件。");
+            throw new HoopImportException(HoopNetworkHandoff.Invalid);
 
         // Redirects and cookies are disabled so a response can't send the request to another host
         // or carry stored sign-in state; a supplied handler replaces these settings.
@@ -60,10 +60,10 @@ public static class HoopVpnImport
         if (response.StatusCode == HttpStatusCode.Unauthorized || redirected) throw new HoopImportException(Authentication);
         if (response.StatusCode == HttpStatusCode.Forbidden) throw new HoopImportException(Permission);
         if (response.StatusCode is HttpStatusCode.NotFound or HttpStatusCode.Gone) throw new HoopImportException(Unavailable);
-        if (!response.IsSuccessStatusCode) throw new HoopImportException("无法读取配置链接。请检查链接是否仍有效，或下载配置文件后导入。");
+        if (!response.IsSuccessStatusCode) throw new HoopImportException(HoopNetworkHandoff.Download);
         // A declared length over the limit fails before reading; a missing length falls through to
         // the counted loop below.
-        if (response.Content.Headers.ContentLength is > 2_000_000) throw new HoopImportException("配置超过 2 MB，未导入。");
+        if (response.Content.Headers.ContentLength is > 2_000_000) throw new HoopImportException(HoopNetworkHandoff.TooLarge);
 
         using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
         using var output = new MemoryStream();
@@ -74,7 +74,7 @@ public static class HoopVpnImport
             if (count == 0) break;
             // The limit is checked before each write, so a body without Content-Length still never
             // buffers more than 2,000,000 bytes.
-            if (output.Length + count > 2_000_000) throw new HoopImportException("配置超过 2 MB，未导入。");
+            if (output.Length + count > 2_000_000) throw new HoopImportException(HoopNetworkHandoff.TooLarge);
             output.Write(buffer, 0, count);
         }
         return Validate(output.ToArray());
