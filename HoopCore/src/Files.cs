@@ -16,7 +16,7 @@ public sealed record HoopFileEntry(string Name, bool Dir, long Size, double Modi
         bool directory = HoopJson.Flag(value, "dir");
         // The upper bound keeps the cast inside the long range; a missing, negative, NaN or larger
         // value fails the pattern and falls back to long.MaxValue.
-        long size = HoopJson.Number(value, "size") is >= 0 and <= 9.2233720368547758E+18
+        long size = HoopJson.Number(value, "size") is >= 0 and <= long.MaxValue
             ? (long)HoopJson.Number(value, "size")!.Value
             : long.MaxValue;
         // The "mtime" key wins over "modified"; with neither present the time reads as 0.
