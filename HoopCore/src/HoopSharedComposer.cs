@@ -37,9 +37,9 @@ public sealed record HoopSharedComposer(
         var runner = HoopRunner.Normalize(HoopJson.Text(composer, "runner"));
         // A runner that normalizes to an empty string is stored as null.
         var chosen = runner is { Length: > 0 } ? runner : null;
-        var floor = HoopRunner.Normalize(HoopJson.Text(composer, "defaultRunner"));
-        if (!HoopComposerSettings.IsRunner(floor)) floor = null;
-        return new HoopSharedComposer(scope, folders, chosen, floor);
+        var defaultRunner = HoopRunner.Normalize(HoopJson.Text(composer, "defaultRunner"));
+        if (!HoopComposerSettings.IsRunner(defaultRunner)) defaultRunner = null;
+        return new HoopSharedComposer(scope, folders, chosen, defaultRunner);
     }
 
     /// <summary>
