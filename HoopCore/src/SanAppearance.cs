@@ -68,7 +68,7 @@ public sealed record SanAppearance(
         SanAppearance? previous = null;
         // A 404 means no scheme was saved yet. Any other failure aborts the save.
         try { previous = await ReadAsync(api); }
-        catch (HoopConnectionException existing) when (existing.Status == 404) { }
+        catch (HoopConnectionException error) when (error.Status == 404) { }
         IReadOnlyList<SanAppearancePreset> library = await SanAppearancePreset.ReadAllAsync(api);
         var nextLibrary = library.ToList();
         // A custom scheme about to be replaced is archived into the library first. The new custom
