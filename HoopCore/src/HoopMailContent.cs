@@ -26,13 +26,13 @@ public static JsonObject Reply(JsonObject email)
 var messageId=(email["messageId"] as JsonArray)?.FirstOrDefault();
 // Existing references come first, then this message's id; invalid ids are dropped, duplicates
 // removed, and only the last 50 kept.
-var references=((email["references"] as JsonArray)??new JsonArray()).Concat((email["messageId"] as JsonArray)??new JsonArray()).Select(Text).Where(v=>v.Length>0).Distinct().TakeLast(50);
+var references=((email["references"] as JsonArray)??new JsonArray()).Concat((email["messageId"] as JsonArray)??new JsonArray()).Select(MessageId).Where(v=>v.Length>0).Distinct().TakeLast(50);
 // Reply-To is used when it has at least one entry, otherwise the first From address.
 var recipient=(email["replyTo"] as JsonArray) is { Count: > 0 } reply?reply.FirstOrDefault():(email["from"] as JsonArray)?.FirstOrDefault();
 string subject=HoopWorkspaceApi.Text(email,"subject","");
-return new JsonObject{["to"]=HoopWorkspaceApi.Text(recipient,"email",""),["subject"]=subject.StartsWith("Re:",StringComparison.OrdinalIgnoreCase)?subject:"Re: "+subject,["inReplyTo"]=Text(messageId),["references"]=string.Join(" ",references)};
+return new JsonObject{["to"]=HoopWorkspaceApi.Text(recipient,"email",""),["subject"]=subject.StartsWith("Re:",StringComparison.OrdinalIgnoreCase)?subject:"Re: "+subject,["inReplyTo"]=MessageId(messageId),["references"]=string.Join(" ",references)};
 }
-internal static string Text(JsonNode? node){var value=node is JsonValue val&&val.TryGetValue<string>(out var text)?text:"";
+internal static string MessageId(JsonNode? node){var value=node is JsonValue val&&val.TryGetValue<string>(out var text)?text:"";
 // Angle brackets are stripped and the id rewrapped; ids that are empty, over 998 characters, or
 // contain spaces, controls or DEL yield "" instead of a header value.
 value=value.Replace("<","").Replace(">","");return value.Length==0||value.Length>998||value.Any(c=>c<=' '||c==127)?"":"<"+value+">";}
