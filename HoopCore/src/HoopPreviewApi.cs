@@ -140,10 +140,10 @@ public static class HoopPromptImages
         if (!System.Text.RegularExpressions.Regex.IsMatch(conversation, "^[A-Za-z0-9_-]{1,40}$") ||
             !System.Text.RegularExpressions.Regex.IsMatch(promptId, "^[a-f0-9]{32}$"))
             throw new ArgumentException("图片任务标识无效。");
-        var origin = System.Security.Cryptography.SHA256.HashData(
+        var originHash = System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(api.Origin));
         // The first 24 hex characters of the origin hash keep caches for different servers apart.
-        var folder = Path.Combine(Path.GetFullPath(cacheRoot), Convert.ToHexString(origin)[..24],
+        var folder = Path.Combine(Path.GetFullPath(cacheRoot), Convert.ToHexString(originHash)[..24],
             conversation, promptId);
         // Walks from the target folder up to the cache root and refuses any existing reparse point
         // on the way.
